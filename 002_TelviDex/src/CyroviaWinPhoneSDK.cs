@@ -7,14 +7,12 @@ using System.Windows;
 namespace TelviDex
 {
     /// <summary>
-    /// One shared socket for the whole app; each connect replaces the previous one, so only one
-    /// printer link exists at a time.
+    /// One socket for the SDK object, shared with the other parts of the class; each connect
+    /// replaces the previous one, so only one printer link exists at a time.
     /// </summary>
-    public class CyroviaWinPhoneSDK
+    public partial class CyroviaWinPhoneSDK
     {
-        private static StreamSocket _Socket;
-
-        public static async void ConnectToPrinter(string inputAddr)
+        public async void ConnectToPrinter(string inputAddr)
         {
             if (_Socket != null)
                 _Socket.Dispose();
@@ -62,12 +60,6 @@ namespace TelviDex
                     _Socket.Dispose();
                 _Socket = null;
             }
-        }
-
-        public static void ClosePrinter()
-        {
-            if(_Socket != null)
-                _Socket.Dispose();
         }
     }
 }

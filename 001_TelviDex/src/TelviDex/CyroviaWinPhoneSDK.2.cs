@@ -108,7 +108,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            if ((position > 65536) || (position < 0))
+            if ((position > 65535) || (position < 0))
             {
                 return CYROVIA_BAD_ARGUMENT;
             }
@@ -554,8 +554,8 @@ namespace TelviDex
 
         #region // ReadPrinter function
         /// <summary>
-        /// LoadAsync(1) yields at most one byte, so the callback runs at most once per call. The
-        /// socket is disposed after a successful read.
+        /// LoadAsync(1) yields at most one byte, so the callback runs at most once per call. Returns
+        /// the count read.
         /// </summary>
         async Task<int> ReadFromPrinterAsync(Action<byte> SaveReadData)
         {
@@ -579,7 +579,6 @@ namespace TelviDex
                 buffer = new byte[retSize];
 
                 reader.ReadBytes(buffer);
-                _Socket.Dispose();
             }
             catch (Exception exception)
             {
@@ -596,7 +595,7 @@ namespace TelviDex
                 SaveReadData(buffer[i]);
             }
 
-            return 0;
+            return retSize;
         }
 
         async Task<int> ReadFromPrinterAsync(Action<byte[]> SaveReadData)
@@ -607,8 +606,8 @@ namespace TelviDex
             try
             {
                 DataReader reader = new DataReader(_Socket.InputStream);
-                // Only one byte is requested here, so callers get a 1-byte array.
-                uint count = await reader.LoadAsync(1);
+                // Up to 255 bytes are requested, the size of the model information buffer.
+                uint count = await reader.LoadAsync(255);
 
                 if (0 == count)
                 {
@@ -644,7 +643,7 @@ namespace TelviDex
             {
                 DataReader reader = new DataReader(_Socket.InputStream);
                 // LoadAsync may return fewer bytes than readLen. The buffer is resized to the
-                // count that arrived.
+                // count that arrived, and that count is returned.
                 uint count = await reader.LoadAsync(readLen);
                 
                 if (0 == count)
@@ -669,7 +668,7 @@ namespace TelviDex
 
             SaveReadData(buffer);
 
-            return 0;
+            return retSize;
         }
 
         async Task<int> ReadFromPrinterAsyncM(Action<byte[]> SaveReadData, uint readLen)
@@ -748,7 +747,7 @@ namespace TelviDex
 
                 // The connection counts as open before the model check. A failed check closes it
                 // through ClosePrinter.
-                await PrinterCheckAsync();
+                await ModelInfoCheckAsync();
             }
             catch (Exception exception)
             {
@@ -773,7 +772,7 @@ namespace TelviDex
         /// token 1 is the model and token 5 (plus "." and token 6, if present) is the firmware. For
         /// example, "a_M_b_c_d_2_1" gives model "M" and firmware "2.1".
         /// </summary>
-        async Task<int> PrinterCheckAsync()
+        async Task<int> ModelInfoCheckAsync()
         {
             string modelName = "";
             string firmwareVersion = "";
@@ -810,9 +809,9 @@ namespace TelviDex
                     if(model == SPP_R300)
                     {
                         SelleNex.saveLogMsg("Connect() OK : SPP-R300" + "\n");
-                        // ModelCheckAsync is not awaited, so this method returns while that check
+                        // DemoModelCheckAsync is not awaited, so this method returns while that check
                         // is still running.
-                        ModelCheckAsync();
+                        DemoModelCheckAsync();
                     }
                     else if (model == SPP_R400)
                     {
@@ -866,7 +865,7 @@ namespace TelviDex
         /// returned. If the user answers OK, the two byte sequences are sent and the callback's
         /// result decides whether the connection stays open.
         /// </summary>
-        async Task<int> ModelCheckAsync()
+        async Task<int> DemoModelCheckAsync()
         {
             byte[] decRawData = { 0x24, 0x55, 0x3D, 0x01, 0x51, 0x4B, 0x41, 0x4C };
             byte[] encRawData= { 0x2A, 0x25, 0xEA, 0x08, 0xEE, 0xE5, 0xED, 0xE0 };
@@ -972,7 +971,7 @@ namespace TelviDex
         {
             ObservableCollection<PairedPrinterInfo> PrinterList = new ObservableCollection<PairedPrinterInfo>();
 
-            DeviceInformationCollection pairedDevices = null;
+            DeviceInformationCollection pairedDevices = await DeviceInformation.FindAllAsync();
 
             foreach (var device in pairedDevices)
             {
@@ -1277,22 +1276,7 @@ namespace TelviDex
         {
             if (8 == _PrinterStatus)
             {
-                await CreateTrashForCancel();
-            }
-            return 0;
-        }
-
-        public async Task<int> CreateTrashForCancel()
-        {
-            byte[] cmd = { 0x1D, 0x49, 0x62, 0x00 };
-            byte[] cmpBuff = new byte[4];
-            bool flag = true;
-
-            WriteToPrinter(cmd);
-            
-            if (cmpBuff[2] != 0x62)
-            {
-                return CYROVIA_READ_ERROR;
+                await CancelMsrRead();
             }
             return 0;
         }
@@ -1307,21 +1291,20 @@ namespace TelviDex
             if (_PrinterStatus == 8)
             {
                 SelleNex.saveLogMsg("Read Wait~~~~~~~~~~~~~~~~~~\n");
-                // The loop ends only when _IsCheckMSRSetting becomes false. The event is raised
-                // once after every read.
+                // The loop ends when _IsCheckMSRSetting becomes false or a cancel sets
+                // _CancelMSRRead. The event is raised once after every read.
                 while (true)
                 {
-                    // The bytes read are not passed on. MultiSentinelTrackRead parses _PageData
-                    // instead.
-                    await ReadFromPrinterAsync((byte[] r) => MultiSentinelTrackRead());
-                    if (false == _IsCheckMSRSetting)
+                    // ReadMsrData reads one card into the track buffers.
+                    await ReadMsrData();
+                    if (false == _IsCheckMSRSetting || _CancelMSRRead)
                     {
                         break;
                     }
 
                     if (eventMSRRead != null)
                     {
-                        eventMSRRead(0);
+                        eventMSRRead(_Track1Data, _Track2Data, _Track3Data);
                     }
 
                     await Task.Delay(30);
@@ -1464,97 +1447,11 @@ namespace TelviDex
                 }
             }
 
+            _MsrFullTrack = true;
             return true;
         }
 
-        /// <summary>
-        /// Uses the same layout as GetTrackData but reads from _PageData and fills no combined
-        /// buffer. Returns false when there are fewer than 2 bytes, because byte 1 holds the read
-        /// mode.
-        /// </summary>
-        async Task<bool> MultiSentinelTrackRead()
-        {
-            uint iRet = 0;
-            bool iDoubleStart;
-            _MsrTrack1 = false;
-            _MsrTrack2 = false;
-            _MsrTrack3 = false;
-            _MsrFullTrack = false;
-            SelleNex.saveLogMsg("Processing data...");
-            if ((null == _PageData) || (_PageData.Length < 2))
-            {
-                return false;
-            }
-            if ((MSR_READMODE_1 == _PageData[1]) || (MSR_READMODE_2 == _PageData[1]) || (MSR_READMODE_3 == _PageData[1]))
-            {
-                iRet += 5;
-                iDoubleStart = false;
-            }
-            else
-            {
-                iRet += 6;
-                iDoubleStart = true;
-            }
-
-            if ((MSR_READMODE_1 == _PageData[1]) || (MSR_READMODE_12 == _PageData[1]) || (MSR_READMODE_123 == _PageData[1]))
-            {
-                for (int i = 0; i < MSR_TRACK_LEN; i++)
-                {
-                    if ((iRet >= _PageData.Length) || (3 == _PageData[iRet]) || (CYROVIA_CS_WPC1251 == _PageData[iRet]))
-                    {
-                        break;
-                    }
-                    _Track1Data[i] = _PageData[iRet];
-                    _MsrTrack1 = true;
-                    iRet++;
-                }
-                // Set once the track section has been processed, even when the track turned out to
-                // be empty.
-                _MsrFullTrack = true;
-
-                if (iDoubleStart)
-                {
-                    iRet++;
-                }
-            }
-            if ((MSR_READMODE_2 == _PageData[1]) || (MSR_READMODE_12 == _PageData[1]) || (MSR_READMODE_23 == _PageData[1]) || (MSR_READMODE_123 == _PageData[1]))
-            {
-                for (int i = 0; i < MSR_TRACK_LEN; i++)
-                {
-                    if ((iRet >= _PageData.Length) || (3 == _PageData[iRet]) || (CYROVIA_CS_WPC1251 == _PageData[iRet]))
-                    {
-                        break;
-                    }
-                    _Track2Data[i] = _PageData[iRet];
-                    _MsrTrack2 = true;
-                    iRet++;
-                }
-                _MsrFullTrack = true;
-
-                if (iDoubleStart)
-                {
-                    iRet++;
-                }
-            }
-            if ((MSR_READMODE_3 == _PageData[1]) || (MSR_READMODE_23 == _PageData[1]) || (MSR_READMODE_123 == _PageData[1]))
-            {
-                for (int i = 0; i < MSR_TRACK_LEN; i++)
-                {
-                    if ((iRet >= _PageData.Length) || (3 == _PageData[iRet]) || (CYROVIA_CS_WPC1251 == _PageData[iRet]))
-                    {
-                        break;
-                    }
-                    _Track3Data[i] = _PageData[iRet];
-                    _MsrTrack3 = true;
-                    iRet++;
-                }
-                _MsrFullTrack = true;
-            }
-
-            return true;
-        }
-
-        async Task<int> MSRSettingCheck()
+        async Task<int> MSRSettingCheckAsync()
         {
             byte[] sendCmd = { 0x24, 0x55, 0x3D, 0x02, 0x57, 0x55, 0x31, 0x39, 0x36, 0x34 };
 
@@ -1563,8 +1460,10 @@ namespace TelviDex
                 WriteToPrinter(sendCmd);
 
                 await Task.Delay(10);
+                // The reader's mode and sentinel settings are read back for the track reads.
+                await CreateTrashForCancel();
 
-                // The result depends only on the flag after a 10 ms wait: 1 if it is set, -301 if
+                // The result depends only on the flag after the wait: 1 if it is set, -301 if
                 // not.
                 return _IsCheckMSRSetting ? 1 : -301;
             }
@@ -1581,10 +1480,10 @@ namespace TelviDex
         }
 
         /// <summary>
-        /// Sets _IsCheckMSRSetting to true only if the pair 0x25 0x3F appears anywhere in the bytes
-        /// read. A read with no data returns early and leaves the flag unchanged.
+        /// Hands SaveResult true only if the pair 0x25 0x3F appears anywhere in the bytes read, else
+        /// false. A read with no data returns early and hands on nothing.
         /// </summary>
-        async Task<int> CheckSentinel()
+        async Task<int> ReadMSRSettingCheckAsync(Action<bool> SaveResult)
         {
             bool status = false;
             byte[] beginSentinel = { 0x25, 0x3F };
@@ -1620,67 +1519,8 @@ namespace TelviDex
                 MessageBox.Show("Error: " + exception.Message);
                 return 0;
             }
-            _IsCheckMSRSetting = status;
+            SaveResult(status);
 
-            return 0;
-        }
-
-        async Task<int> GetSentinelCode(byte track)
-        {
-            uint resultByte = 0;
-            uint readLen = 0;
-            int retSize;
-            byte[] readBuffer;
-
-
-            // For any track number other than 1, 2 or 3, readLen stays 0.
-            if ((track == 1) | (track == 2) | (track == 3))
-            {
-                readLen = MSR_TRACK_LEN;
-            }
-
-            try
-            {
-                DataReader reader = new DataReader(_Socket.InputStream);
-                uint count = await reader.LoadAsync(readLen);
-                if (0 == count)
-                {
-                    return CYROVIA_MSR_DATAEMPTY;
-                }
-
-                retSize = (int)count;
-                readBuffer = new byte[retSize];
-                reader.ReadBytes(readBuffer);
-                
-                // At most 120 bytes are copied into the chosen track buffer.
-                for (int i = 0; (i < 120) && (i < retSize); i++)
-                {
-                    if (track == 1)
-                    {
-                        _Track1Data[i] = readBuffer[i];
-                        _MsrTrack1 = true;
-                    }
-                    else if (track == 2)
-                    {
-                        _Track2Data[i] = readBuffer[i];
-                        _MsrTrack2 = true;
-                    }
-                    else if (track == 3)
-                    {
-                        _Track3Data[i] = readBuffer[i];
-                        _MsrTrack3 = true;
-                    }
-                }
-            }
-            catch (Exception exception)
-            {
-                if (Windows.Networking.Sockets.SocketError.GetStatus(exception.HResult) == SocketErrorStatus.Unknown)
-                {
-                    throw;
-                }
-                MessageBox.Show("Error: " + exception.Message);
-                return 0;
-            }
             return 0;
         }
 

@@ -47,6 +47,12 @@ namespace TelviDex
                 ServiceName = PeerInfo.ServiceName;
             }
 
+            internal PairedPrinterInfo(string displayName, string hostName)
+            {
+                DisplayName = displayName;
+                HostName = hostName;
+            }
+
             /// <summary>
             /// Name of the device (friendly name)
             /// </summary>
@@ -98,8 +104,8 @@ namespace TelviDex
                 // Each track is copied only for the modes listed for it; a track flag is cleared
                 // only after its data has been copied, so a track left out by the mode or a null
                 // buffer keeps its data for a later call.
-                if (48 == _MsrMode || 50 == _MsrMode || MSR_READMODE_1 == _MsrMode || MSR_READMODE_2 == _MsrMode ||
-                    MSR_READMODE_23 == _MsrMode || 71 == _MsrMode)
+                if (48 == _MsrMode || 50 == _MsrMode || MSR_READMODE_1 == _MsrMode || MSR_READMODE_12 == _MsrMode ||
+                    MSR_READMODE_123 == _MsrMode || 71 == _MsrMode)
                 {
                     if (_MsrTrack1 && null != track1Data)
                     {
@@ -111,7 +117,7 @@ namespace TelviDex
                 }
 
                 if (48 == _MsrMode || 49 == _MsrMode || 51 == _MsrMode || 52 == _MsrMode ||
-                    53 == _MsrMode || 55 == _MsrMode || MSR_READMODE_1 == _MsrMode ||
+                    53 == _MsrMode || 55 == _MsrMode || MSR_READMODE_2 == _MsrMode ||
                     MSR_READMODE_12 == _MsrMode || MSR_READMODE_23 == _MsrMode || MSR_READMODE_123 == _MsrMode ||
                     71 == _MsrMode)
                 {
@@ -122,7 +128,7 @@ namespace TelviDex
                     }
                 }
 
-                if (49 == _MsrMode || 54 == _MsrMode || 55 == _MsrMode || MSR_READMODE_1 == _MsrMode ||
+                if (49 == _MsrMode || 54 == _MsrMode || 55 == _MsrMode || MSR_READMODE_23 == _MsrMode ||
                     MSR_READMODE_3 == _MsrMode || MSR_READMODE_123 == _MsrMode || 71 == _MsrMode)
                 {
                     if (_MsrTrack3 && null != track3Data)
@@ -212,6 +218,7 @@ namespace TelviDex
             {
                 //set standard mode and refresh printer
                 _PageMode = false;
+                ret = WriteToPrinter(_PageData);
             }
 
             return ret;
@@ -410,8 +417,10 @@ namespace TelviDex
             //step 1: set reaction command
             int result;
             // Asks the printer for its current vertical position; the four-byte reply is read
-            // next.
+            // next. The query goes out at once instead of into the page.
+            _PageMode = false;
             result = WriteToPrinter(new byte[] { 0x1D, 0x49, 0x67, 0x32 });
+            _PageMode = true;
             if (0 != result)
             {
                 return result;
@@ -420,7 +429,7 @@ namespace TelviDex
             //step 2: read vertical position
             byte[] bufferReadPos = new byte[4];
             result = await ReadFromPrinterAsync((readData) => { bufferReadPos = readData; }, Convert.ToUInt32((4 * sizeof(byte))));
-            if (0 != result)
+            if (0 > result)
             {
                 return result;
             }
@@ -447,20 +456,8 @@ namespace TelviDex
             // Positions go out little-endian, low byte first; for example 544 becomes 0x20, 0x02.
             bufferReadStatus[2] = (byte)(position % 256);
             bufferReadStatus[3] = (byte)(position / 256);
+            // In page mode the command is held in the page, so no reply can be read here.
             result = WriteToPrinter(bufferReadStatus);
-            if (0 != result)
-            {
-                return result;
-            }
-
-            //step 4: read result
-
-            var readTaskResult = ReadFromPrinterAsync((readAct) => { bufferReadStatus[0] = readAct; });
-            // The read task is wrapped in another task, so it is awaited twice: once for the
-            // wrapper and once for the inner read result.
-            var readTask = Task.Factory.StartNew(() => (readTaskResult));
-            await readTask;
-            result = await readTask.Result;
             return result;
         }
 
@@ -594,9 +591,8 @@ namespace TelviDex
                 return CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
             }
             byte response = new byte();
-            // The byte read back is thrown away, so the method returns 0 whenever the write
-            // succeeded.
-            var readResult = await ReadFromPrinterAsync((readAct) => { ; }, sizeof(byte));
+            // The byte read back is the reply returned.
+            var readResult = await ReadFromPrinterAsync((readAct) => { response = readAct[0]; }, sizeof(byte));
             return response;
         }
         /// <summary>
@@ -623,7 +619,7 @@ namespace TelviDex
             var readResult = Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { response = readAct; }, 128)));
             await readResult;
             var result = await readResult.Result;
-            if (CyroviaCommonImplenment.CYROVIA_SUCCESS != result)
+            if (0 > result)
             {
                 readData.ResponseS = CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
                 return readData;
@@ -631,6 +627,7 @@ namespace TelviDex
 
             // Get Result
             var atrResult = await cScrPowerUp(readData);
+            readData.ResponseS = (byte)atrResult;
             return readData;
         }
         /// <summary>
@@ -678,19 +675,8 @@ namespace TelviDex
         /// <returns></returns>
         public async Task<SCRData> ScrExchangeAPDU(byte[] cmdAPDU, uint cmdAPDULen)
         {
-            byte[] response = new byte[1024];
-            // The length given by the caller sets how many bytes to read; cmdAPDU itself is not
-            // sent by this method.
-            var readResult = Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { response = readAct; }, cmdAPDULen)));
-            await readResult;
-            var result = await readResult.Result;
-            SCRData readData = new SCRData
-            {
-                ResponseS = CyroviaCommonImplenment.CYROVIA_SUCCESS,
-                APDULen = (uint)(response[1] * 256 + response[2]),
-                APDU = response,
-            };
-            return readData;
+            // The APDU goes to the card through cScrTransmit, which reads its answer.
+            return await cScrTransmit(cmdAPDU, cmdAPDULen);
         }
         /// <summary>
         /// Setting SCR Mode
@@ -785,8 +771,8 @@ namespace TelviDex
         /// <returns></returns>
         public async Task<byte> ScrSelectCard(uint card)
         {
-            // Always reports 0x01, whatever card is given.
-            return 0x01;
+            // Hands on to SelectCardAsync, which returns the reader's answer for the slot.
+            return await SelectCardAsync(card);
         }
         #endregion
 

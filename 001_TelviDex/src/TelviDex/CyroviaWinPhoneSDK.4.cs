@@ -56,6 +56,7 @@ namespace TelviDex
                 // Try to connect to the target
                 var task = _Socket.ConnectAsync(hostName, port.ToString()).AsTask();
                 await task;
+                _Output = new DataWriter(_Socket.OutputStream);
                 // Only a completed connect sets the status to online. WriteReadPrinter checks this
                 // status before it writes anything.
                 _PrinterStatus = CyroviaConstants.CyroviaStatus.CYROVIA_ST_ONLINE;
@@ -86,8 +87,8 @@ namespace TelviDex
         }
 
         /// <summary>
-        /// Only drops the references and sets the status offline. Nothing here closes or disposes
-        /// the sockets.
+        /// Drops the references and sets the status offline; the printer socket and its writer are
+        /// closed through ClosePrinter.
         /// </summary>
         public void Disconnect()
         {
@@ -98,43 +99,11 @@ namespace TelviDex
             if (ErrorSocket != null)
                 ErrorSocket = null;
             if (_Socket != null)
-                _Socket = null;  
+                ClosePrinter();  
 
             _PrinterStatus = CyroviaConstants.CyroviaStatus.CYROVIA_ST_OFFLINE;
         }
         
-
-        /// <summary>
-        /// Returns false only when there is no socket. If the write throws, the message is logged
-        /// and true is still returned.
-        /// </summary>
-        public bool WriteToPrinter(byte[] writeData)
-        {
-            string saveLogMsg;
-
-            try
-            {
-                if ((_Socket != null))
-                {
-                    // The write is started but not awaited, so the call returns before the bytes
-                    // are sent.
-                    _Socket.OutputStream.WriteAsync(writeData.AsBuffer());
-                }
-                else
-                {
-                    saveLogMsg = "Socket is not connected.";
-                    SelleNex.saveLogMsg(saveLogMsg);
-                    return false;
-                }
-            }
-            catch (Exception exception)
-            {
-                saveLogMsg = exception.Message;
-                SelleNex.saveLogMsg(saveLogMsg);
-            }
-
-            return true;
-        }        
 
         /// <summary>
         /// Returns null when the printer is not online or when readLen is 0; otherwise it returns a
@@ -459,15 +428,9 @@ namespace TelviDex
         }
 
 #region private variables
-        StreamSocket _Socket;
         StreamSocket PingSocket;
         StreamSocket MSRSocket;
         StreamSocket ErrorSocket;
-        CyroviaConstants.CyroviaStatus _PrinterStatus;
-        /// <summary>
-        /// Public so callers can reach the same log helper that this class writes to.
-        /// </summary>
-        public SelleNex SelleNex = new SelleNex();
 #endregion      
         
     }

@@ -320,7 +320,7 @@ namespace TelviDex {
 
             // The MSR setting is queried once per connection; the flag is cleared on connect.
             if (!this._IsCheckMSRSetting) {
-                Task<int> MSRSettingRet = MSRSettingCheck();
+                Task<int> MSRSettingRet = MSRSettingCheckAsync();
                 await MSRSettingRet;
                 if (MSRSettingRet.Result != 0) {
                     return CYROVIA_MSRCHECK_ERROR;

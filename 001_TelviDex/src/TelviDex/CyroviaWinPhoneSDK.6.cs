@@ -155,7 +155,7 @@ namespace TelviDex
 
             // The position is sent as two bytes, low byte then high byte; for example 300 is sent
             // as 44, 1. Only values from 0 to 65535 fit in two bytes.
-            if (position > 65536 || position < 0)
+            if (position > 65535 || position < 0)
                 return CYROVIA_BAD_ARGUMENT;
 
             byte[] pCommand = null;
@@ -267,7 +267,7 @@ namespace TelviDex
         /// MSR Read 대기
         /// </summary>
         /// <returns>MSR Data의 정상 체크</returns>
-        private async Task<int> CreateTrashForCancel()
+        public async Task<int> CreateTrashForCancel()
         {
             int ReadByte = 0;
             byte[] MSRInfo;

@@ -79,7 +79,8 @@ namespace TelviDex
         {
             SCRData scrData = new SCRData();
 
-            if (0 != await cScrPowerUp(scrData))
+            scrData.ResponseS = (byte)await cScrPowerUp(scrData);
+            if (0 != scrData.ResponseS)
             {
                 return scrData;
             }

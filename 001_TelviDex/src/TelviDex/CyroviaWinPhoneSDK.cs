@@ -31,6 +31,7 @@ namespace TelviDex
         #region #DEFINE
 
         private const int CYROVIA_SUCCESS                        = 0;            // 성공
+        private const int CYROVIA_NO_ERROR                       = 0;            // 성공
         private const int CYROVIA_NOT_OPENED                     = -101;         // 장치가 오픈되지 않음
         private const int CYROVIA_CREATE_ERROR                   = -102;         // 장치핸들생성 에러.
         private const int CYROVIA_STATUS_ERROR                   = -103;         // 여러가지 상태 이상.
@@ -258,7 +259,7 @@ namespace TelviDex
         #region variable for MSR
 
         // for MSR
-        private EventMSRDataGet MSRData = new EventMSRDataGet();                    // click event for the MSR.
+        private EventMSRDataGet MSRData;                                            // click event for the MSR.
         private int _MsrSentinelMode;                                               // Sential
         private int _MsrMode;                                                       // READ mode.
         private bool _IsCheckMSRSetting = false;                                    // check there is setting for MSR or not.
@@ -275,42 +276,6 @@ namespace TelviDex
         private byte[] _PageData;
 
         #region Barcode functions(add)
-
-        public async Task<int> PrintBarcode(byte[] data, int barcodeType, int height, int width, int alignment, int textPosition)
-        {
-            int ret;
-
-            // The barcode is written before the alignment is changed, so the requested alignment
-            // applies only to later output and not to this barcode.
-            ret = await PrintBarcode(data, barcodeType, height, width, textPosition);
-
-            if (ret != 0) return ret;
-
-            ret = SetAlignment(alignment);
-
-            if (ret != 0) return ret;
-
-            return 0;
-        }
-
-        public async Task<int> PrintBarcode(string data, int barcodeType, int height, int width, int alignment, int textPosition)
-        {
-            int ret;
-            // Encoding.ASCII turns characters outside 0x00..0x7F into '?', which the
-            // one-dimensional checks below then treat as data or reject depending on the
-            // symbology.
-            byte[] byteData = Encoding.ASCII.GetBytes(data);
-
-            ret = await PrintBarcode(byteData, barcodeType, height, width, textPosition);
-
-            if (ret != 0) return ret;
-
-            ret = SetAlignment(alignment);
-
-            if (ret != 0) return ret;
-
-            return 0;
-        }
 
         private async Task<int> PrintBarcode(byte[] data, int barcodeType, int height, int width, int textPosition)
         {
@@ -1035,7 +1000,7 @@ namespace TelviDex
             writeData[3] = 0x01;
             writeData[4] = 0x00;
 
-            writeData = await SendByteToPrinterWithReadResponseAsync(writeData, len);
+            writeData = await WriteReadPrinter(writeData, len);
 
             // This assumes the reply holds at least one byte; an empty or null reply throws here
             // instead of returning an error code.
@@ -1055,7 +1020,7 @@ namespace TelviDex
             // to the CYROVIA_STS_* values.
             writeData[0] = 0x04;
 
-            writeData = await SendByteToPrinterWithReadResponseAsync(writeData, len);
+            writeData = await WriteReadPrinter(writeData, len);
 
             return (int)writeData[0];
         }
@@ -1068,7 +1033,7 @@ namespace TelviDex
         {
             byte[] readData;
 
-            readData = await SendByteToPrinterWithReadResponseAsync(writeData, readLen);
+            readData = await WriteReadPrinter(writeData, readLen);
 
             return readData;
         }
