@@ -14,8 +14,6 @@ namespace TelviDex
         public const byte CYROVIA_ERR_FAIL                      = 2;            // 전송 실패.
         public const byte CYROVIA_READ_ERROR                    = 3;            // 응답 실패.
         public const byte CYROVIA_ERR_PARAM                     = 4;            // 파라미터 오류.
-        public const byte CYROVIA_BAD_ARGUMENT                  = 4;            // 파라미터 오류.
-        public const byte CYROVIA_NOT_SUPPORT                   = 5;            // 프린터 지원 안됨.
         public const byte CYROVIA_STATUS_ERROR                  = 6;            // 프린터의 상태 오류.
         public const byte CYROVIA_ERR_SIZE                      = 11;           // ATR 길이가 버퍼보다 큼.
 

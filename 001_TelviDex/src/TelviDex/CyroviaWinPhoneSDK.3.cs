@@ -399,17 +399,17 @@ namespace TelviDex
         {
             if (CyroviaCommonImplenment.CYROVIA_SUCCESS != _PrinterStatus)
             {
-                return CyroviaCommonImplenment.CYROVIA_STATUS_ERROR;
+                return CYROVIA_STATUS_ERROR;
             }
 
             if (!_PageMode)
             {
-                return CyroviaCommonImplenment.CYROVIA_NOT_SUPPORT;
+                return CYROVIA_NOT_SUPPORT;
             }
 
             if (0 > position || 65536 <= position)
             {
-                return CyroviaCommonImplenment.CYROVIA_BAD_ARGUMENT;
+                return CYROVIA_BAD_ARGUMENT;
             }
 
             byte[] bufferReadStatus;
