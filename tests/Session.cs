@@ -75,16 +75,6 @@ namespace TelviDex.Tests
 
         public static byte[] Of(string text) => Encoding.ASCII.GetBytes(text);
 
-        public static int IndexOf(byte[] data, byte[] pattern, int start = 0)
-        {
-            for (int i = start; i + pattern.Length <= data.Length; i++)
-            {
-                if (data.AsSpan(i, pattern.Length).SequenceEqual(pattern))
-                {
-                    return i;
-                }
-            }
-            return -1;
-        }
+        public static int IndexOf(byte[] data, byte[] pattern) => data.AsSpan().IndexOf(pattern);
     }
 }
