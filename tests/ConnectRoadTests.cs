@@ -49,12 +49,7 @@ namespace TelviDex.Tests
         {
             CyroviaWinPhoneSDK sdk = new CyroviaWinPhoneSDK();
             Assert.Equal(CyroviaConstants.CYROVIA_NO_ADDRESS, await sdk.Connect(null, 9100));
-            int deadPort;
-            using (Printer gone = new Printer())
-            {
-                gone.Start();
-                deadPort = gone.Port;
-            }
+            int deadPort = Session.DeadPort();
             Assert.Equal(CyroviaConstants.CYROVIA_FAIL, await sdk.Connect("127.0.0.1", deadPort));
         }
 

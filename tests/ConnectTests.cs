@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using PrinterStandIn;
 using Xunit;
 
 namespace TelviDex.Tests
@@ -35,12 +34,7 @@ namespace TelviDex.Tests
             CyroviaWinPhoneSDK sdk = new CyroviaWinPhoneSDK();
             Assert.Equal(-108, await sdk.PrinterConnectAsync("printer"));
 
-            int deadPort;
-            using (Printer gone = new Printer())
-            {
-                gone.Start();
-                deadPort = gone.Port;
-            }
+            int deadPort = Session.DeadPort();
             int result = 0;
             string shown = await Shown.While(async () => result = await sdk.PrinterConnectAsync("127.0.0.1:" + deadPort));
             Assert.Equal(-101, result);

@@ -33,6 +33,16 @@ namespace TelviDex.Tests
             return session;
         }
 
+        /// <summary>A loopback port where nothing listens any more.</summary>
+        public static int DeadPort()
+        {
+            using (Printer gone = new Printer())
+            {
+                gone.Start();
+                return gone.Port;
+            }
+        }
+
         /// <summary>Everything the printer received once the given text has arrived after it.</summary>
         public byte[] ReceivedUpTo(string marker)
         {
