@@ -37,7 +37,7 @@ namespace TelviDex.Tests
         {
             using (Session session = await Session.Connected())
             {
-                await session.Sdk.ScrPowerUp();
+                await session.Sdk.cScrPowerUp();
                 CyroviaWinPhoneSDK.SCRData answer = await session.Sdk.cScrTransmit(Select, (uint)Select.Length);
                 Assert.Equal(Bytes.Of(0x3F, 0x00, 0x90, 0x00), Head(answer.APDU, answer.APDULen));
                 answer = await session.Sdk.ScrExchangeAPDU(Select.Take(5).ToArray(), 5);

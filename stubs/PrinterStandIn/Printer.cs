@@ -378,6 +378,8 @@ namespace PrinterStandIn
                     reply = [(byte)(atr != null ? 0x06 : 0x15)];
                     break;
                 case 0x6912:
+                    if (atr != null)
+                        CardPowered = true;
                     reply = atr == null ? [0x15, 0xFF] : [0x02, (byte)atr.Length, 0x00, 0x00, 0x00, .. atr];
                     break;
                 case 0x6910:
