@@ -29,6 +29,13 @@ namespace TelviDex.Tests
                 CyroviaWinPhoneSDK.SCRData powered = await session.Sdk.ScrPowerUp();
                 Assert.Equal(Atr, Head(powered.ATR, powered.ATRLen));
                 Assert.Equal(0, powered.ResponseS);
+
+                // An ATR longer than the reset answer holds is refused; a reset answer that never
+                // comes is a read error.
+                session.Printer.CardAtr = new byte[0];
+                Assert.Equal(CyroviaCommonImplenment.CYROVIA_ERR_SIZE, (await session.Sdk.ScrPowerUp()).ResponseS);
+                session.Printer.Dispose();
+                Assert.Equal(CyroviaCommonImplenment.CYROVIA_READ_ERROR, (await session.Sdk.cScrPowerUp()).ResponseS);
             }
         }
 

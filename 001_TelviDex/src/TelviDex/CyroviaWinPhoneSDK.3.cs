@@ -649,21 +649,24 @@ namespace TelviDex
             var readResult = Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { response = readAct; }, 128)));
             await readResult;
             var result = await readResult.Result;
+            if (0 > result)
+            {
+                return CyroviaCommonImplenment.CYROVIA_READ_ERROR;
+            }
             int i = -1;
             // Byte 1 of the reset response gives the ATR length, and zero means use the whole ATR
-            // buffer (128 bytes from the SCRData constructor); any length above the buffer size is
-            // rejected below.
+            // buffer (128 bytes from the SCRData constructor); a length above the buffer size, or
+            // one that runs past the end of the response, is rejected below.
             i = (response[1] == 0x00) ? (int)scrData.ATRLen : response[1];
 
-            if (scrData.ATRLen < i)
+            if (scrData.ATRLen < i || response.Length < 5 + i)
             {
                 return CyroviaCommonImplenment.CYROVIA_ERR_SIZE;
             }
 
             scrData.ATRLen = (uint)i;
 
-            // The ATR starts at offset 5 of the response, so the response must hold at least 5 +
-            // ATRLen bytes or Array.Copy throws.
+            // The ATR starts at offset 5 of the response, which holds at least 5 + ATRLen bytes.
             Array.Copy(response, 5, scrData.ATR, 0, (int)scrData.ATRLen);
             return CyroviaCommonImplenment.CYROVIA_SUCCESS;
         }
