@@ -21,7 +21,7 @@ namespace TelviDex.Tests
         }
 
         [Fact]
-        public async Task PrinterConnectRefusesAnOpenLinkABadAddressAndADeadPort()
+        public async Task PrinterConnectRefusesAnOpenLinkAnUnknownModelABadAddressAndADeadPort()
         {
             using (Session session = await Session.Connected())
             {
@@ -29,6 +29,13 @@ namespace TelviDex.Tests
                 session.Sdk.ClosePrinter();
                 Assert.Equal(0, await session.Sdk.PrinterConnectAsync(session.Address));
                 Assert.Equal(2, session.Printer.Connections);
+
+                // An unknown model fails the check and leaves no link open to refuse the next one.
+                session.Sdk.ClosePrinter();
+                session.Printer.Model = "SPP-R999";
+                Assert.Equal(-105, await session.Sdk.PrinterConnectAsync(session.Address));
+                session.Printer.Model = "SPP-R210";
+                Assert.Equal(0, await session.Sdk.PrinterConnectAsync(session.Address));
             }
 
             CyroviaWinPhoneSDK sdk = new CyroviaWinPhoneSDK();

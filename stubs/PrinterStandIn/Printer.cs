@@ -13,7 +13,6 @@ namespace PrinterStandIn
 {
     public class Printer : IDisposable
     {
-        static readonly byte[] ModelReply = [.. Encoding.ASCII.GetBytes("_SPP-R210"), 0x00];
         static readonly byte[] NoCard = [0x02, 0x15, 0x00, 0xFF];
         static readonly Dictionary<int, int> Lengths = new Dictionary<int, int>
         {
@@ -46,6 +45,7 @@ namespace PrinterStandIn
         }
 
         public int Port { get; private set; }
+        public string Model { get; set; } = "SPP-R210";
         public int Connections { get { lock (gate) { return connections; } } }
         public int Closed { get { lock (gate) { return closed; } } }
 
@@ -237,7 +237,7 @@ namespace PrinterStandIn
                 return Need(b, length);
             if (key == 0x1B51)
             {
-                reply = ModelReply;
+                reply = [.. Encoding.ASCII.GetBytes("_" + Model), 0x00];
                 return 2;
             }
             if (key == 0x1F53)
@@ -260,7 +260,7 @@ namespace PrinterStandIn
                     reply = [0x37, 0x80, (byte)ReaderMode, 0x00];
                     return 3;
                 case 0x1D4943:
-                    reply = ModelReply;
+                    reply = [.. Encoding.ASCII.GetBytes("_" + Model), 0x00];
                     return 3;
                 case 0x1D4967:
                     if (b.Length < 4)

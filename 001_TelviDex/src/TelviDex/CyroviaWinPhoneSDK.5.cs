@@ -69,11 +69,11 @@ namespace TelviDex {
 
                 Task<int> printerCheckRet = PrinterCheckAsync();
                 await printerCheckRet;
-                // On a failed model check the printer is closed, but execution goes on and the
-                // flag below is still set, so the nonzero code in nResult is what tells the caller
-                // it failed.
+                // On a failed model check the printer is closed and its code returned, so the
+                // printer is neither marked connected nor initialized.
                 if (printerCheckRet.Result != 0) {
                     this.ClosePrinter();
+                    return printerCheckRet.Result;
                 }
                 nResult = printerCheckRet.Result;
 
