@@ -79,6 +79,15 @@ namespace TelviDex.Tests
                 shown = await Shown.While(async () => session.Sdk.ConnectToPrinter("127.0.0.1"));
                 Assert.Contains("outside the bounds", shown);
                 Assert.Equal(2, session.Printer.Connections);
+
+                // A write through the link that ConnectToPrinter replaced reopens it and is sent.
+                Assert.Equal(0, await session.Sdk.PrinterConnectAsync(session.Address));
+                session.Printer.ClearReceived();
+                session.Sdk.ConnectToPrinter(session.Address);
+                Assert.True(session.Printer.WaitForBytes(Bytes.Of("Seltetec Printer Connected.\n")));
+                Assert.Equal(0, session.Sdk.SetAlignment(2));
+                Assert.True(session.Printer.WaitForBytes(Bytes.Of(0x1B, 0x61, 2)));
+                Assert.Equal(5, session.Printer.Connections);
             }
         }
 

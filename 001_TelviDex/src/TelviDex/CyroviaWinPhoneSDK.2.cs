@@ -430,9 +430,9 @@ namespace TelviDex
                 if (_PageMode == false)
                 {
                     _Output.WriteBytes(writeData);
-                    // StoreAsync is not awaited. A return of 0 means the bytes were handed to the
-                    // writer, not that the printer received them.
-                    _Output.StoreAsync();
+                    // The store is waited for, so the next write never starts while it is pending.
+                    // A return of 0 means the bytes were sent, not that the printer received them.
+                    _Output.StoreAsync().AsTask().GetAwaiter().GetResult();
                 }
                 else
                 {
@@ -441,15 +441,14 @@ namespace TelviDex
             }
             catch (System.ObjectDisposedException)
             {
-                // After a disposed stream, a new socket and writer are made for the same address
-                // and service. The data that was being written is not sent again, and the method
-                // still returns 0.
+                // After a disposed stream, a new socket is connected to the same address and
+                // service, and the data that was being written is sent through a new writer.
                 HostName hostName = new HostName(_Addr);
                 _Socket = new Windows.Networking.Sockets.StreamSocket();
-                _Socket.ConnectAsync(hostName, _Service);
+                _Socket.ConnectAsync(hostName, _Service).AsTask().GetAwaiter().GetResult();
                 _Output = new Windows.Storage.Streams.DataWriter(_Socket.OutputStream);
-                _Output.WriteString("reopen socket");
-                _Output.StoreAsync();
+                _Output.WriteBytes(writeData);
+                _Output.StoreAsync().AsTask().GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -474,7 +473,7 @@ namespace TelviDex
                 if (_PageMode == false)
                 {
                     _Output.WriteByte(writeData);
-                    _Output.StoreAsync();
+                    _Output.StoreAsync().AsTask().GetAwaiter().GetResult();
                 }
                 else
                 {
@@ -502,7 +501,7 @@ namespace TelviDex
                 if (_PageMode == false)
                 {
                     _Output.WriteString(writeData);
-                    _Output.StoreAsync();
+                    _Output.StoreAsync().AsTask().GetAwaiter().GetResult();
                 }
                 else
                 {
@@ -535,7 +534,7 @@ namespace TelviDex
             {
                 _PageData = Combine(_PageData, writeData);
                 _Output.WriteBytes(_PageData);
-                _Output.StoreAsync();
+                _Output.StoreAsync().AsTask().GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
