@@ -41,7 +41,8 @@ namespace TelviDex.Tests
                 Assert.Equal(new byte[] { 2 }, await session.Sdk.DirectIOAsync(Bytes.Of(0x04), 1));
                 Assert.Equal(Bytes.Of("_SPP-R210\0"), await session.Sdk.WriteReadPrinter(Bytes.Of(0x1D, 0x49, 0x43), 10));
                 session.Printer.CoverOpen = false;
-                Assert.Equal(new byte[] { 0 }, await session.Sdk.WriteReadPrinter(Bytes.Of(0x04), 1));
+                // A reply shorter than the length asked for comes back as it arrived.
+                Assert.Equal(new byte[] { 0 }, await session.Sdk.WriteReadPrinter(Bytes.Of(0x04), 4));
                 Assert.Null(await session.Sdk.WriteReadPrinter(Bytes.Of(0x04), 0));
             }
         }

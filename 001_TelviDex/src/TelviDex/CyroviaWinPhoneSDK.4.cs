@@ -106,8 +106,8 @@ namespace TelviDex
         
 
         /// <summary>
-        /// Returns null when the printer is not online or when readLen is 0; otherwise it returns a
-        /// buffer of exactly readLen bytes.
+        /// Returns null when the printer is not online or when readLen is 0; otherwise it returns the
+        /// bytes that arrived, at most readLen.
         /// </summary>
         public async Task<byte[]> WriteReadPrinter(byte[] writeData, uint readLen)
         {
@@ -117,6 +117,7 @@ namespace TelviDex
 
             byte[] tmpData;
             tmpData = new byte[readLen];
+            string readError = null;
             if (0 < readLen)
             {
                 // StartNew with an async lambda yields a Task<Task<int>>, so the first await
@@ -151,9 +152,8 @@ namespace TelviDex
 			                saveLogMsg = string.Format("readLen = {0}, readBufferLen = {1}", readLen, readBufferLen);
 			                SelleNex.saveLogMsg(saveLogMsg);                            
 
-                            // Copies no more than tmpData holds. Any unfilled tail keeps its zero
-                            // bytes, so the caller always gets readLen bytes back whatever the
-                            // socket delivered.
+                            // Copies no more than tmpData holds; tmpData is cut to the count read
+                            // once the read is over.
                             Array.Copy(sockReadData, tmpData, Math.Min(sockReadData.Length, tmpData.Length));                            
 			                saveLogMsg = string.Format("tmpData.Length = {0}", tmpData.Length);
 			                SelleNex.saveLogMsg(saveLogMsg);
@@ -176,8 +176,8 @@ namespace TelviDex
                         {
                             throw;
                         }
-                        MessageBox.Show("Error: " + exception.Message);
-                        // Display the exception.                        
+                        // The exception is displayed below, back on the caller's thread.
+                        readError = exception.Message;
                     }
                     finally {
                         if(dataReader != null) {
@@ -189,7 +189,11 @@ namespace TelviDex
                     return readBufferLen;
                 });
                 
-                await readDataLoadTask;
+                Array.Resize(ref tmpData, await readDataLoadTask);
+                if (null != readError)
+                {
+                    MessageBox.Show("Error: " + readError);
+                }
             }
             else
             {
