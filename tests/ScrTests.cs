@@ -76,8 +76,8 @@ namespace TelviDex.Tests
                 await session.Sdk.ScrPowerUp();
                 Assert.Equal(0x06, await session.Sdk.ScrPowerDown());
                 Assert.False(session.Printer.CardPowered);
-                session.Printer.ScrMode = 1;
-                Assert.Equal(1, await session.Sdk.ScrOperationMode(1));
+                Assert.Equal(2, await session.Sdk.ScrOperationMode(2));
+                Assert.Equal(2, session.Printer.ScrMode);
             }
         }
 

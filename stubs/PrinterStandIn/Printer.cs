@@ -386,14 +386,18 @@ namespace PrinterStandIn
                     CardPowered = false;
                     reply = [0x06];
                     break;
-                case 0x6900:
-                    reply = [0x02, 0x00, (byte)(0x30 + ScrMode), 0x03];
-                    break;
                 case 0x0402:
                     reply = [(byte)(atr == null ? 0x08 : 0x00)];
                     break;
                 case 0x0404:
                     reply = [(byte)(CardPowered ? 0x04 : 0x00)];
+                    break;
+                default:
+                    // DLE i n with any other n sets the operation mode n.
+                    if (b[1] != 0x69)
+                        break;
+                    ScrMode = b[2];
+                    reply = [0x02, 0x00, (byte)(0x30 + ScrMode), 0x03];
                     break;
             }
             return 3;

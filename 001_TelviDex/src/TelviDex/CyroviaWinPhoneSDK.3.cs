@@ -690,7 +690,11 @@ namespace TelviDex
         {
             byte[] setPor = new byte[] { 0x10, 0x69, 0x00 };
             byte[] getPower = new byte[4];
-            WriteToPrinter(setPor);
+            setPor[2] = (byte)mode;
+            if (CyroviaCommonImplenment.CYROVIA_SUCCESS != WriteToPrinter(setPor))
+            {
+                return CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
+            }
             var readResult = await Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { getPower = readAct; }, 4)));
             // Success here means exactly four bytes were read, unlike the other reads, which
             // compare against CYROVIA_SUCCESS.
