@@ -88,7 +88,7 @@ namespace TelviDex.Tests
                 Assert.Equal(0, await sdk.printBmpAsPageAsync(Image("square.bmp"), 2, 0, 10050));
                 Assert.True(session.Printer.WaitForBytes(Bytes.Of(0x1B, 0x2A, 0x21, 40, 0)));
 
-                string shown = await Shown.While(async () => Assert.Equal(0, await sdk.printBmpAsPageAsync(Image("none.bmp"), 2, 0, 50)));
+                string shown = await Shown.While(async () => Assert.Equal(-301, await sdk.printBmpAsPageAsync(Image("none.bmp"), 2, 0, 50)));
                 Assert.Contains("none.bmp", shown);
             }
         }

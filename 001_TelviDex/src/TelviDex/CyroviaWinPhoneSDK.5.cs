@@ -307,9 +307,10 @@ namespace TelviDex {
                 }
 
             } catch (Exception e) {
-                // A failure before any print command leaves nResult at 0, so the error is shown to
-                // the user but not returned.
+                // A file that cannot be opened or decoded is shown to the user and returned as a
+                // read error.
                 MessageBox.Show(e.Message);
+                nResult = CYROVIA_READ_ERROR;
             }
             return nResult;
         }
