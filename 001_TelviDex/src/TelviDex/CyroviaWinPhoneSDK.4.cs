@@ -360,8 +360,8 @@ namespace TelviDex
         }
 
         /// <summary>
-        /// Same read as CheckPrinterResponse, but it also logs the loaded length and a dump of the
-        /// first 116 bytes before passing the data on.
+        /// Same read as CheckPrinterResponse, but it also logs the loaded length and a dump of at
+        /// most the first 116 bytes before passing the data on.
         /// </summary>
         private async Task<int> CheckPrinterResponseWithLog(Action<byte[]> SaveReadData, uint readLen)
         {            
@@ -394,9 +394,9 @@ namespace TelviDex
                     saveLogMsg = string.Format("data readed len = {0}", readLenCheck);
                     SelleNex.saveLogMsg(saveLogMsg);
 
-                    // Dump the first 116 bytes, five values per group and six in the last one
+                    // Dump up to the first 116 bytes read, five values per group and six in the last one
                     StringBuilder dataDump = new StringBuilder();
-                    for (int i = 0; i < 116; i++)
+                    for (int i = 0; i < 116 && i < readLenCheck; i++)
                     {
                         dataDump.AppendFormat("data[{0}] = {1}", i, readData[i]);
                         // Indices 0 to 109 close a group every fifth value (4, 9, ... 109), which
