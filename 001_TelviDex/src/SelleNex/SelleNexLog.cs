@@ -27,9 +27,8 @@ namespace SelleNex
                     // Seek to the end so the new line is appended rather than written over the
                     // start.
                     stream.Seek(0, SeekOrigin.End);
-                    // hh is a 12-hour clock with no AM/PM mark, so morning and evening times look
-                    // alike.
-                    String data = String.Format("[ {0:yyyy-MM-dd hh:mm:ss.fffffff} ]   {1}", now, msg);
+                    // HH is a 24-hour clock, so morning and evening times stay apart.
+                    String data = String.Format("[ {0:yyyy-MM-dd HH:mm:ss.fffffff} ]   {1}", now, msg);
                     await writer.WriteLineAsync(data);
                     writer.Close();
                 }

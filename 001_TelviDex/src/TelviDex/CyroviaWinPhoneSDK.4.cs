@@ -46,7 +46,9 @@ namespace TelviDex
                 return CyroviaConstants.CYROVIA_FAIL;
             }
 
-            // A new socket is created on every call, replacing any socket already held in _Socket.
+            // A new socket is created on every call; a socket already held in _Socket is closed.
+            if (_Socket != null)
+                _Socket.Dispose();
             _Socket = new StreamSocket();
 
             saveLogMsg = string.Format("Attempting to connect to {0}:{1}...", inputAddr, port);

@@ -289,7 +289,8 @@ namespace TelviDex
             {
                 ReadByte = await ReadFromPrinterAsync((readData) => { MSRInfo = readData; }, 4);
             }
-            while (timer.ElapsedTicks <= 5000 && (ReadByte == 0 || MSRInfo[ReadByte - 1] != 0));
+            while (timer.ElapsedMilliseconds <= 5000 &&
+                   (ReadByte == 0 || (0 < ReadByte && MSRInfo[ReadByte - 1] != 0)));
             timer.Stop();
 
             if (4 != ReadByte)
@@ -418,7 +419,7 @@ namespace TelviDex
 
                 if (start > 0)
                 {
-                    for (i = 0; i < inx; i++)
+                    for (i = 0; i < inx - start; i++)
                         MSRInfo[i] = MSRInfo[start + i];
                     inx -= start;
                 }

@@ -322,9 +322,9 @@ namespace TelviDex
             }
             else
             {
-                // This result is overwritten by the symbology branch, so a failed settings write
-                // is not reported when the barcode write succeeds.
+                // A failed settings write is reported before any barcode is written.
                 ret = BCBarcodeSetting(textPosition, height, width);
+                if (ret != 0) return ret;
                 switch (barcodeType)
                 {
                     case CYROVIA_BCS_UPCA:
@@ -411,9 +411,9 @@ namespace TelviDex
             result = Combine(result, setPrintBarcodePOS);
             result = Combine(result, data);
 
-            // The result of the setup write is ignored, so only the print command's result is
-            // returned; a failed setup can still report success.
-            WriteToPrinter(result);
+            // A failed setup write is returned before the print command is sent.
+            int ret = WriteToPrinter(result);
+            if (ret != 0) return ret;
             return WriteToPrinter(printBPDF417);
         }
 
