@@ -60,7 +60,7 @@ namespace TelviDex.Tests
             {
                 string shown = await Shown.While(async () =>
                 {
-                    session.Sdk.ConnectToPrinter(" " + session.Address + " ");
+                    await session.Sdk.ConnectToPrinter(" " + session.Address + " ");
                     Assert.True(session.Printer.WaitForBytes(Bytes.Of("Seltetec Printer Connected.\n")));
                 });
                 Assert.Contains(session.Address + Environment.NewLine + "Ethernet", shown);
@@ -69,21 +69,21 @@ namespace TelviDex.Tests
                 session.Printer.ClearReceived();
                 shown = await Shown.While(async () =>
                 {
-                    session.Sdk.ConnectToPrinter("00:11:22:33:44:55");
+                    await session.Sdk.ConnectToPrinter("00:11:22:33:44:55");
                     Assert.True(session.Printer.WaitForBytes(Bytes.Of("Seltetec Printer Connected.\n")));
                 });
                 Environment.SetEnvironmentVariable("TELVIDEX_PAIRED", null);
                 Assert.Contains("Bluetooth", shown);
                 Assert.Equal(2, session.Printer.Connections);
 
-                shown = await Shown.While(async () => session.Sdk.ConnectToPrinter("127.0.0.1"));
+                shown = await Shown.While(() => session.Sdk.ConnectToPrinter("127.0.0.1"));
                 Assert.Contains("outside the bounds", shown);
                 Assert.Equal(2, session.Printer.Connections);
 
                 // A write through the link that ConnectToPrinter replaced reopens it and is sent.
                 Assert.Equal(0, await session.Sdk.PrinterConnectAsync(session.Address));
                 session.Printer.ClearReceived();
-                session.Sdk.ConnectToPrinter(session.Address);
+                await session.Sdk.ConnectToPrinter(session.Address);
                 Assert.True(session.Printer.WaitForBytes(Bytes.Of("Seltetec Printer Connected.\n")));
                 Assert.Equal(0, session.Sdk.SetAlignment(2));
                 Assert.True(session.Printer.WaitForBytes(Bytes.Of(0x1B, 0x61, 2)));

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Windows.Networking.Sockets;
 using System.Windows;
@@ -12,7 +13,7 @@ namespace TelviDex
     /// </summary>
     public partial class CyroviaWinPhoneSDK
     {
-        public async void ConnectToPrinter(string inputAddr)
+        public async Task ConnectToPrinter(string inputAddr)
         {
             if (_Socket != null)
                 _Socket.Dispose();
