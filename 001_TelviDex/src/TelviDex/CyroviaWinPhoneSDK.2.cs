@@ -751,6 +751,8 @@ namespace TelviDex
             catch (Exception exception)
             {
                 _IsConnectedPrinter = false;
+                // The socket made above is closed and cleared.
+                ClosePrinter();
 
                 // If this is an unknown status it means that the error is fatal, retry will likely fail.
                 if (Windows.Networking.Sockets.SocketError.GetStatus(exception.HResult) == SocketErrorStatus.Unknown)

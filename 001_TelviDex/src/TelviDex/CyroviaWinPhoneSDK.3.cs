@@ -434,9 +434,8 @@ namespace TelviDex
                 return result;
             }
 
-            // A byte is never equal to -1, so this comparison is always false and the method never
-            // returns CYROVIA_ERROR here.
-            if ((-1) == bufferReadPos[1])
+            // Byte 1 is 0xFF (-1) when the printer answers with an error.
+            if (0xFF == bufferReadPos[1])
             {
                 return CyroviaCommonImplenment.CYROVIA_ERROR;
             }
@@ -446,10 +445,13 @@ namespace TelviDex
             // 0x01 give (1 * 256 + 16) * 2 = 544.
             int originalPosition = ((bufferReadPos[3] * 256) + bufferReadPos[2]) * 2;
 
-            // The requested offset is relative, so it is added to the position just read; the sum
-            // can exceed 65535 even though the argument check passed, and then byte 3 holds only
-            // the low bits of position / 256.
+            // The requested offset is relative, so it is added to the position just read; a sum
+            // past 65535 does not fit the two bytes and is refused.
             position += originalPosition;
+            if (65535 < position)
+            {
+                return CYROVIA_BAD_ARGUMENT;
+            }
 
             //step 3: set vertical position
             bufferReadStatus = new byte[] { 0x1D, 0x5C, 0x00, 0x00 };
@@ -591,8 +593,12 @@ namespace TelviDex
                 return CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
             }
             byte response = new byte();
-            // The byte read back is the reply returned.
+            // The byte read back is the reply returned; a failed read is a read error.
             var readResult = await ReadFromPrinterAsync((readAct) => { response = readAct[0]; }, sizeof(byte));
+            if (0 > readResult)
+            {
+                return CyroviaCommonImplenment.CYROVIA_READ_ERROR;
+            }
             return response;
         }
         /// <summary>
