@@ -46,6 +46,7 @@ namespace PrinterStandIn
 
         public int Port { get; private set; }
         public string Model { get; set; } = "SPP-R210";
+        byte[] ModelReply => [.. Encoding.ASCII.GetBytes("_" + Model), 0x00];
         public int Connections { get { lock (gate) { return connections; } } }
         public int Closed { get { lock (gate) { return closed; } } }
 
@@ -237,7 +238,7 @@ namespace PrinterStandIn
                 return Need(b, length);
             if (key == 0x1B51)
             {
-                reply = [.. Encoding.ASCII.GetBytes("_" + Model), 0x00];
+                reply = ModelReply;
                 return 2;
             }
             if (key == 0x1F53)
@@ -260,7 +261,7 @@ namespace PrinterStandIn
                     reply = [0x37, 0x80, (byte)ReaderMode, 0x00];
                     return 3;
                 case 0x1D4943:
-                    reply = [.. Encoding.ASCII.GetBytes("_" + Model), 0x00];
+                    reply = ModelReply;
                     return 3;
                 case 0x1D4967:
                     if (b.Length < 4)
