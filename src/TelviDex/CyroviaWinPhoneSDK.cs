@@ -376,13 +376,12 @@ namespace TelviDex
         private int BCPrintPDF417(byte[] data, int width)
         {
 
-            // The PDF417 setup packets are built from GS ( k with function byte 0x30; the letter
-            // constants are reused only for their byte values ('A','B','C','D'), so changing the
-            // MSR read-mode constants would change the barcode commands sent here.
-            byte[] setMsrReadMode1         = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, MSR_READMODE_1, 0 };
-            byte[] setMsrReadMode2         = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, MSR_READMODE_2, 0 };
-            byte[] setMsrReadMode12        = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, MSR_READMODE_12, (byte)width};
-            byte[] setMsrReadMode3         = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, MSR_READMODE_3, 0x03 };
+            // The PDF417 setup packets are GS ( k with symbol byte 0x30 and functions 'A' to 'D':
+            // columns, rows, module width and row height.
+            byte[] setColumns              = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, 0x41, 0 };
+            byte[] setRows                 = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, 0x42, 0 };
+            byte[] setModuleWidth          = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, 0x43, (byte)width};
+            byte[] setRowHeight            = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, 0x44, 0x03 };
             byte[] setPrintBarcodePOS      = { 0x1d, 0x28, 0x6b, 0x00, 0x00, 0x30, 0x50, 0x30 };
             byte[] printBPDF417            = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x30, 0x51, 0x30 };
             byte[] result;
@@ -391,16 +390,16 @@ namespace TelviDex
             // including zero and negatives, becomes 2.
             if (width > 2)
             {
-                setMsrReadMode12[7] = 3;
+                setModuleWidth[7] = 3;
             }
             else
             {
-                setMsrReadMode12[7] = 2;
+                setModuleWidth[7] = 2;
             }
 
-            result = Combine(setMsrReadMode1, setMsrReadMode2);
-            result = Combine(result, setMsrReadMode12);
-            result = Combine(result, setMsrReadMode3);
+            result = Combine(setColumns, setRows);
+            result = Combine(result, setModuleWidth);
+            result = Combine(result, setRowHeight);
 
             // The GS ( k length field counts the data plus three bytes for the function header.
             // For 300 data bytes, len is 303, sent low byte first as 0x2F then 0x01.
@@ -422,19 +421,19 @@ namespace TelviDex
 
             // The model byte at index 7 is set below: 0x31 for Model 1 and 0x32 for every other
             // type that reaches here.
-            byte[] setMSRReadMode1      = { 0x1d, 0x28, 0x6b, 0x04, 0x00, 0x31, MSR_READMODE_1, 0x00, 0x00 };
-            byte[] setQRCodeSize        = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x31, MSR_READMODE_12, 0x00 };
+            byte[] setQRCodeModel       = { 0x1d, 0x28, 0x6b, 0x04, 0x00, 0x31, 0x41, 0x00, 0x00 };
+            byte[] setQRCodeSize        = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x31, 0x43, 0x00 };
             byte[] setPrintBarcodePOS   = { 0x1d, 0x28, 0x6b, 0x00, 0x00, 0x31, 0x50, 0x30 };
             byte[] printBQRCODE         = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x31, 0x51, 0x30 };
 
 
             if (barcodeType == CYROVIA_BCS_QRCODE_MODEL1)
             {
-                setMSRReadMode1[7] = 0x31;
+                setQRCodeModel[7] = 0x31;
             }
             else
             {
-                setMSRReadMode1[7] = 0x32;
+                setQRCodeModel[7] = 0x32;
             }
 
             // Size is clamped to 0..8 before being cast to a byte, so out-of-range widths cannot
@@ -449,7 +448,7 @@ namespace TelviDex
             }
 
             setQRCodeSize[7] = (byte)width;
-            var ret = Combine(setMSRReadMode1, setQRCodeSize);
+            var ret = Combine(setQRCodeModel, setQRCodeSize);
 
             // Same length rule as PDF417: data length plus 3, written low byte then high byte.
             int len = data.Length + 3;
@@ -464,7 +463,7 @@ namespace TelviDex
 
         private int BCPrintMAXICODE(byte[] data, int barcodeType, int width)
         {
-            byte[] setMSRReadMode1 = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x32, MSR_READMODE_1, 0x00 };
+            byte[] setMaxiCodeMode = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x32, 0x41, 0x00 };
             byte[] setPrintBarcodePOS = { 0x1d, 0x28, 0x6b, 0x00, 0x00, 0x32, 0x50, 0x30 };
             byte[] printBMAXICODE = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x32, 0x51, 0x30 };
 
@@ -473,15 +472,15 @@ namespace TelviDex
             // falls through to '4'.
             if (barcodeType == CYROVIA_BCS_MAXICODE_MODE2)
             {
-                setMSRReadMode1[7] = 0x32;
+                setMaxiCodeMode[7] = 0x32;
             }
             else if (barcodeType == CYROVIA_BCS_MAXICODE_MODE3)
             {
-                setMSRReadMode1[7] = 0x33;
+                setMaxiCodeMode[7] = 0x33;
             }
             else
             {
-                setMSRReadMode1[7] = 0x34;
+                setMaxiCodeMode[7] = 0x34;
             }
 
             // The width argument is never sent for MaxiCode; only the mode and the data are.
@@ -489,7 +488,7 @@ namespace TelviDex
             setPrintBarcodePOS[3] = (byte)(len % 256);
             setPrintBarcodePOS[4] = (byte)(len / 256);
 
-            var ret = Combine(setMSRReadMode1, setPrintBarcodePOS);
+            var ret = Combine(setMaxiCodeMode, setPrintBarcodePOS);
             ret = Combine(ret, data);
 
             WriteToPrinter(ret);
@@ -498,7 +497,7 @@ namespace TelviDex
 
         private int BCPrintDATAMATRIX(byte[] data, int width)
         {
-            byte[] setMSRReadMode1 = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x33, MSR_READMODE_12, 0x00 };
+            byte[] setDataMatrixSize = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x33, 0x43, 0x00 };
             byte[] setPrintBarcodePOS = { 0x1d, 0x28, 0x6b, 0x00, 0x00, 0x33, 0x50, 0x30 };
             byte[] printBDATAMATRIX = { 0x1d, 0x28, 0x6b, 0x03, 0x00, 0x33, 0x51, 0x30 };
 
@@ -512,13 +511,13 @@ namespace TelviDex
                 width = 2;
             }
 
-            setMSRReadMode1[7] = (byte)width;
+            setDataMatrixSize[7] = (byte)width;
 
             int len = data.Length + 3;
             setPrintBarcodePOS[3] = (byte)(len % 256);
             setPrintBarcodePOS[4] = (byte)(len / 256);
 
-            var ret = Combine(setMSRReadMode1, setPrintBarcodePOS);
+            var ret = Combine(setDataMatrixSize, setPrintBarcodePOS);
             ret = Combine(ret, data);
 
             WriteToPrinter(ret);
@@ -527,11 +526,10 @@ namespace TelviDex
 
         private int BCBarcodeSetting(int textPosition, int height, int width)
         {
-            // Several constants are used here only for their byte values (102 is 'f' and 104 is
-            // 'h'), so the packet reads as GS H pos, GS f 1, GS h height, GS w width. The two
-            // leading zero bytes are sent ahead of it. Height and width are truncated to a byte
-            // without any range check.
-            byte[] barcodeSettings = { 0x00, 0x00, 0x1d, 0x48, (byte)textPosition, 0x1d, CYROVIA_BCS_UPCE, 0x01, 0x1d, CYROVIA_BCS_EAN13, (byte)height, 0x1d, 0x77, (byte)width };
+            // The packet reads as GS H pos, GS f 1, GS h height, GS w width. The two leading zero
+            // bytes are sent ahead of it. Height and width are truncated to a byte without any
+            // range check.
+            byte[] barcodeSettings = { 0x00, 0x00, 0x1d, 0x48, (byte)textPosition, 0x1d, 0x66, 0x01, 0x1d, 0x68, (byte)height, 0x1d, 0x77, (byte)width };
 
             return WriteToPrinter(barcodeSettings);
         }
@@ -544,14 +542,12 @@ namespace TelviDex
 
             int i = 0;
 
-            // The ICS constants are used only as the numbers 11 and 12, so UPC-A accepts only 11
-            // or 12 digits.
-            if (data.Length < CYROVIA_ICS_SPAIN2 || data.Length > CYROVIA_ICS_LATIN) return CYROVIA_BC_DATA_ERROR;
+            // UPC-A accepts only 11 or 12 digits.
+            if (data.Length < 11 || data.Length > 12) return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            // 107 is the byte 'k', so every one-dimensional packet starts with GS k m n followed
-            // by the data.
-            ret[1] = CYROVIA_BCS_ITF;
+            // Every one-dimensional packet starts with GS k m n followed by the data.
+            ret[1] = 0x6b;
             ret[2] = 0x41;
             ret[3] = (byte)data.Length;
 
@@ -574,11 +570,11 @@ namespace TelviDex
             int i = 0;
 
             // UPC-E uses the same 11-to-12 digit limit as UPC-A.
-            if (data.Length < CYROVIA_ICS_SPAIN2 || data.Length > CYROVIA_ICS_LATIN)
+            if (data.Length < 11 || data.Length > 12)
                 return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
+            ret[1] = 0x6b;
             ret[2] = 0x42;
             ret[3] = (byte)data.Length;
 
@@ -598,13 +594,12 @@ namespace TelviDex
             byte[] ret = new byte[24];
             int i = 0;
 
-            // EAN8 and JAN8 accept 7 or 8 digits; the type byte is 'D' (0x44), taken from the MSR
-            // constant.
+            // EAN8 and JAN8 accept 7 or 8 digits; the type byte is 'D' (0x44).
             if (data.Length < 7 || data.Length > 8) return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
-            ret[2] = MSR_READMODE_3;
+            ret[1] = 0x6b;
+            ret[2] = 0x44;
             ret[3] = (byte)data.Length;
 
             foreach (byte val in data)
@@ -624,11 +619,11 @@ namespace TelviDex
             int i = 0;
 
             // EAN13 and JAN13 accept 12 or 13 digits; the type byte is 'C' (0x43).
-            if (data.Length < CYROVIA_ICS_LATIN || data.Length > CYROVIA_ICS_KOREA) return CYROVIA_BC_DATA_ERROR;
+            if (data.Length < 12 || data.Length > 13) return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
-            ret[2] = MSR_READMODE_12;
+            ret[1] = 0x6b;
+            ret[2] = 0x43;
             ret[3] = (byte)data.Length;
 
             foreach (byte val in data)
@@ -651,14 +646,14 @@ namespace TelviDex
             int i = 0;
 
             // ITF requires an even number of digits between 2 and 254.
-            if (data.Length < 1 || data.Length > CYROVIA_CS_USER || (data.Length % 2 != 0))
+            if (data.Length < 1 || data.Length > 255 || (data.Length % 2 != 0))
             {
                 return CYROVIA_BC_DATA_ERROR;
             }
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
-            ret[2] = MSR_READMODE_123;
+            ret[1] = 0x6b;
+            ret[2] = 0x46;
             ret[3] = (byte)data.Length;
 
             foreach (byte val in data)
@@ -677,18 +672,18 @@ namespace TelviDex
             byte[] ret = new byte[264];
             int i = 0;
 
-            if (data.Length < 1 || data.Length > CYROVIA_CS_USER)
+            if (data.Length < 1 || data.Length > 255)
                 return CYROVIA_BC_DATA_ERROR;
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
+            ret[1] = 0x6b;
             ret[2] = 0x47;
             ret[3] = (byte)data.Length;
 
             foreach (byte val in data)
             {
                 // Allowed CODABAR characters are digits, 'A' to 'D', '$', '+', '-', '.', '/' and
-                // ':'; the constants 36 and 47 stand for '$' and '/'.
-                if ((char.IsDigit((char)val)) || (val >= MSR_READMODE_1 && val <= MSR_READMODE_3) || CYROVIA_CS_PC855 == val || 0x2B == val || 0x2D == val || 0x2E == val || CYROVIA_CS_PC1250 == val || 0x3A == val)
+                // ':'.
+                if ((char.IsDigit((char)val)) || (val >= 0x41 && val <= 0x44) || 0x24 == val || 0x2B == val || 0x2D == val || 0x2E == val || 0x2F == val || 0x3A == val)
                 {
                     ret[4 + i] = val;
                     i++;
@@ -707,14 +702,14 @@ namespace TelviDex
             byte[] ret = new byte[264];
             int i = 0;
 
-            if (data.Length < 1 || data.Length > CYROVIA_CS_USER)
+            if (data.Length < 1 || data.Length > 255)
             {
                 return CYROVIA_BC_DATA_ERROR;
             }
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
-            ret[2] = MSR_READMODE_23;
+            ret[1] = 0x6b;
+            ret[2] = 0x45;
             ret[3] = (byte)data.Length;
 
             foreach (byte val in data)
@@ -722,7 +717,7 @@ namespace TelviDex
                 // Allowed CODE39 characters are digits, uppercase letters, space, '$', '%', '+',
                 // '-', '.' and '/'. char.IsUpper on a byte value can also accept Latin-1 uppercase
                 // letters at 0xC0 and above.
-                if (char.IsDigit((char)val) || char.IsUpper((char)val) || 0x20 == val || CYROVIA_CS_PC855 == val || CYROVIA_CS_PC857 == val || 0x2B == val || 0x2D == val || 0x2E == val || CYROVIA_CS_PC1250 == val)
+                if (char.IsDigit((char)val) || char.IsUpper((char)val) || 0x20 == val || 0x24 == val || 0x25 == val || 0x2B == val || 0x2D == val || 0x2E == val || 0x2F == val)
                 {
                     ret[4 + i] = val;
                     i++;
@@ -741,11 +736,11 @@ namespace TelviDex
             byte[] ret = new byte[264];
             int i = 0;
 
-            if (data.Length < 1 || data.Length > CYROVIA_CS_USER)
+            if (data.Length < 1 || data.Length > 255)
                 return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
+            ret[1] = 0x6b;
             ret[2] = 0x48;
             ret[3] = (byte)data.Length;
 
@@ -771,11 +766,11 @@ namespace TelviDex
             int i = 0;
 
             // CODE128 needs at least 2 bytes; the shown code passes the data through as is.
-            if (data.Length < 2 || data.Length > CYROVIA_CS_USER)
+            if (data.Length < 2 || data.Length > 255)
                 return CYROVIA_BC_DATA_ERROR;
 
             ret[0] = 0x1d;
-            ret[1] = CYROVIA_BCS_ITF;
+            ret[1] = 0x6b;
             ret[2] = 0x49;
             ret[3] = (byte)data.Length;
 
