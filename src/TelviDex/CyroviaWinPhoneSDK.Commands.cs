@@ -31,7 +31,7 @@ namespace TelviDex
         /// </summary>
         public int InitializePrinter()
         {
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x40 };
+            byte[] cmd = { 0x1B, 0x40 };
 
             //MSR mode
             if (8 == _PrinterStatus)
@@ -113,7 +113,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, CYROVIA_CS_PC855, 0x00, 0x00 };
+            byte[] cmd = { 0x1B, 0x24, 0x00, 0x00 };
 
             // The position goes low byte first, then high byte. For example, 300 is sent as 44, 1.
             cmd[2] = (byte)(position % 256);
@@ -141,7 +141,7 @@ namespace TelviDex
                 return 0;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x74, 0x00 };
+            byte[] cmd = { 0x1B, 0x74, 0x00 };
             int writeRet;
 
             cmd[2] = (byte)charSet;
@@ -173,7 +173,7 @@ namespace TelviDex
                 return 0;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x52, 0x00 };
+            byte[] cmd = { 0x1B, 0x52, 0x00 };
             int writeRet;
 
             cmd[2] = (byte)interCharSet;
@@ -205,7 +205,7 @@ namespace TelviDex
                 return 0;
             }
 
-            byte[] cmd = { CYROVIA_CS_PC737, CYROVIA_CS_PC862, 0x00 };
+            byte[] cmd = { 0x1D, 0x21, 0x00 };
             int writeRet;          
 
             cmd[2] = (byte)size;
@@ -227,7 +227,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x45, 0x00 };
+            byte[] cmd = { 0x1B, 0x45, 0x00 };
             int writeRet;
 
             // Only bit 2 of mode is read: any mode with that bit set turns emphasis on.
@@ -263,7 +263,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x4D, 0x00 };
+            byte[] cmd = { 0x1B, 0x4D, 0x00 };
             int setVal;
             int writeRet;
 
@@ -313,7 +313,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            byte[] cmd = { CYROVIA_CS_PC737, 0x4C, 0x00, 0x00 };
+            byte[] cmd = { 0x1D, 0x4C, 0x00, 0x00 };
             
             // The margin goes low byte first, then high byte. For example, 300 is sent as 44, 1.
             cmd[2] = (byte)(margin % 256);
@@ -331,7 +331,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            byte[] cmd = { CYROVIA_CS_PC737, 0x42, 0x00 };
+            byte[] cmd = { 0x1D, 0x42, 0x00 };
             int writeRet;
 
             // Only bit 8 is read. Without it, cmd[2] stays 0, which turns reverse off.
@@ -364,7 +364,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x2D, 0x00 };
+            byte[] cmd = { 0x1B, 0x2D, 0x00 };
             int writeRet;
 
             // Bit 4 alone selects 1. Bits 4 and 2 together select 2. Without bit 4 the value is 0.
@@ -403,7 +403,7 @@ namespace TelviDex
                 return CYROVIA_STATUS_ERROR;
             }
 
-            byte[] cmd = { CYROVIA_CS_FARSI, 0x7B, 0x00 };
+            byte[] cmd = { 0x1B, 0x7B, 0x00 };
 
             // Only the exact value 10 turns this on. Every other value sends 0.
             if (attr == 10)
@@ -1218,7 +1218,7 @@ namespace TelviDex
         #region //AutoCalibration
         public int AutoCalibration()
         {
-            byte[] cmd = { 0x08, 0x4C, MSR_READMODE_1 };
+            byte[] cmd = { 0x08, 0x4C, 0x41 };
 
             if (0 != _PrinterStatus)
             {
@@ -1249,7 +1249,7 @@ namespace TelviDex
                 return CYROVIA_NOT_SUPPORT;
             }
 
-            byte cmd = CYROVIA_ICS_LATIN;
+            byte cmd = 0x0C;
 
             return WriteToPrinter(cmd);
         }
@@ -1335,7 +1335,7 @@ namespace TelviDex
 
         /// <summary>
         /// The reply starts with a header: 5 bytes for single-track modes and 6 for multi-track
-        /// modes. Each track runs until byte 3 or CYROVIA_CS_WPC1251. In multi-track modes one
+        /// modes. Each track runs until byte 3 or 0x1C. In multi-track modes one
         /// separator byte is skipped between tracks.
         /// </summary>
         bool GetTrackData(byte[] MSRData, byte readMode)
@@ -1373,7 +1373,7 @@ namespace TelviDex
                         break;
                     }
                     if ((3 == MSRData[iRet]) ||
-                            (CYROVIA_CS_WPC1251 == MSRData[iRet]))
+                            (0x1C == MSRData[iRet]))
                     {
                         break;
                     }
@@ -1383,11 +1383,11 @@ namespace TelviDex
                     iRet++;
                     iFullTrackData++;
                 }
-                // An CYROVIA_CS_WPC1251 byte is added after each track in the combined buffer as a
+                // A 0x1C byte is added after each track in the combined buffer as a
                 // delimiter, but only if there is room.
                 if (iFullTrackData < _TrackFullData.Length)
                 {
-                    _TrackFullData[iFullTrackData++] = CYROVIA_CS_WPC1251;
+                    _TrackFullData[iFullTrackData++] = 0x1C;
                 }
 
                 if (iDoubleStart)
@@ -1403,7 +1403,7 @@ namespace TelviDex
                     {
                         break;
                     }
-                    if ((3 == MSRData[iRet]) || (CYROVIA_CS_WPC1251 == MSRData[iRet]))
+                    if ((3 == MSRData[iRet]) || (0x1C == MSRData[iRet]))
                     {
                         break;
                     }
@@ -1415,7 +1415,7 @@ namespace TelviDex
                 }
                 if (iFullTrackData < _TrackFullData.Length)
                 {
-                    _TrackFullData[iFullTrackData++] = CYROVIA_CS_WPC1251;
+                    _TrackFullData[iFullTrackData++] = 0x1C;
                 }
 
                 if (iDoubleStart)
@@ -1432,7 +1432,7 @@ namespace TelviDex
                     {
                         break;
                     }
-                    if ((3 == MSRData[iRet]) || (CYROVIA_CS_WPC1251 == MSRData[iRet]))
+                    if ((3 == MSRData[iRet]) || (0x1C == MSRData[iRet]))
                     {
                         break;
                     }
@@ -1444,7 +1444,7 @@ namespace TelviDex
                 }
                 if (iFullTrackData < _TrackFullData.Length)
                 {
-                    _TrackFullData[iFullTrackData++] = CYROVIA_CS_WPC1251;
+                    _TrackFullData[iFullTrackData++] = 0x1C;
                 }
             }
 

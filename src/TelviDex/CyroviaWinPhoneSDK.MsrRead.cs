@@ -43,7 +43,7 @@ namespace TelviDex
             _CancelMSRRead = true;
             _TokenSource.Cancel();
 
-            byte[] MSRCmd = new byte[3] { (byte)CYROVIA_CS_FARSI, 0x4D, 0x63 };
+            byte[] MSRCmd = new byte[3] { 0x1B, 0x4D, 0x63 };
 
             int ret = WriteToPrinter(MSRCmd);
 
@@ -52,7 +52,7 @@ namespace TelviDex
 
             // The wait gives the printer time to act on the cancel before the reader mode is
             // queried again.
-            await Task.Delay(SPP_R300);
+            await Task.Delay(300);
             await CreateTrashForCancel();
 
             return CYROVIA_NO_ERROR;
@@ -161,7 +161,7 @@ namespace TelviDex
             byte[] pCommand = null;
             pCommand = new byte[4];
 
-            pCommand[0] = (byte)CYROVIA_CS_PC737;
+            pCommand[0] = 0x1D;
             pCommand[1] = 0x5C;
             pCommand[2] = (byte)(position % 256);
             pCommand[3] = (byte)(position / 256);
@@ -272,7 +272,7 @@ namespace TelviDex
             int ReadByte = 0;
             byte[] MSRInfo;
 
-            byte[] TrashCmd = new byte[3] { (byte)CYROVIA_CS_FARSI, 0x4D, 0x49 };
+            byte[] TrashCmd = new byte[3] { 0x1B, 0x4D, 0x49 };
 
             int ret = WriteToPrinter(TrashCmd);
 
@@ -314,7 +314,7 @@ namespace TelviDex
         /// <returns>MSR Data의 정상 여부</returns>
         private async Task<int> CheckSentinel()
         {
-            byte[] pCommand = new byte[7] { 0x00, 0x00, (byte)MSR_READMODE_23, 0x02, 0x00, 0x04, 0x08 };
+            byte[] pCommand = new byte[7] { 0x00, 0x00, 0x45, 0x02, 0x00, 0x04, 0x08 };
 
             // Model 200 uses a different two-byte command prefix; the rest of the mode query is
             // the same for all models.
@@ -325,21 +325,21 @@ namespace TelviDex
             }
             else
             {
-                pCommand[0] = (byte)CYROVIA_CS_PC737;
-                pCommand[1] = (byte)CYROVIA_CS_WPC1256;
+                pCommand[0] = 0x1D;
+                pCommand[1] = 0x28;
             }
 
 
             //MSR MODE
-            byte[] getData = new byte[CYROVIA_ICS_SPAIN2];
+            byte[] getData = new byte[11];
 
             WriteToPrinter(pCommand);
             await ReadFromPrinterAsync((readData) => { getData = readData; }, 11); 
 
-            if (CYROVIA_ICS_SPAIN2 != getData.Length)
+            if (11 != getData.Length)
                 return CYROVIA_READ_ERROR;
 
-            if (0x37 != getData[0] || CYROVIA_CS_PC862 != getData[1] || 0x00 != getData[10])
+            if (0x37 != getData[0] || 0x21 != getData[1] || 0x00 != getData[10])
                 return CYROVIA_READ_ERROR;
 
             // Sentinel mode is the second digit plus twice the first, both sent as ASCII digits;
@@ -379,8 +379,8 @@ namespace TelviDex
 
             WriteToPrinter(pCommand);
 
-            byte[] MSRInfo = new byte[CYROVIA_CS_PC775];
-            byte[] GetTemp = new byte[CYROVIA_CS_PC775];
+            byte[] MSRInfo = new byte[30];
+            byte[] GetTemp = new byte[30];
 
             int i, inx = 0;
             bool headerNotFound = true;

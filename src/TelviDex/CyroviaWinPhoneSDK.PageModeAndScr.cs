@@ -97,9 +97,9 @@ namespace TelviDex
                 return CYROVIA_MSR_DATAEMPTY;
             }
 
-            // In the CYROVIA_TS_5WIDTH mode no track is copied and the printer status is not
-            // reset, but 0 is still returned.
-            if (CYROVIA_TS_5WIDTH != _MsrMode)
+            // In mode 80 no track is copied and the printer status is not reset, but 0 is still
+            // returned.
+            if (80 != _MsrMode)
             {
                 // Each track is copied only for the modes listed for it; a track flag is cleared
                 // only after its data has been copied, so a track left out by the mode or a null
@@ -164,7 +164,7 @@ namespace TelviDex
             }
 
             int ret;
-            byte[] selectPageModeCommand = new byte[] { CYROVIA_CS_FARSI, 0x4C };
+            byte[] selectPageModeCommand = new byte[] { 0x1B, 0x4C };
             if (!enable)
             {
                 //set standard mode
@@ -210,7 +210,7 @@ namespace TelviDex
             byte[] totalData = new byte[feedCount];
             for (int i = 0; i < feedCount; i++)
             {
-                totalData[i] = CYROVIA_ICS_LATIN;
+                totalData[i] = 0x0C;
             }
             //step 1: feed the paper out
             int ret = WriteToPrinter(totalData);
@@ -240,7 +240,7 @@ namespace TelviDex
                 return CYROVIA_NOT_SUPPORT;
             }
 
-            byte printCommand = CYROVIA_ICS_LATIN;
+            byte printCommand = 0x0C;
             int ret = WriteToPrinterInPageMode(printCommand);
             if (0 == ret)
             {
@@ -281,7 +281,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
             byte[] totalData = new byte[10];
-            totalData[0] = CYROVIA_CS_FARSI;
+            totalData[0] = 0x1B;
             totalData[1] = 0x57;
             // Values are little-endian, low byte first; for example x = 300 gives 0x2C, 0x01.
             totalData[2] = (byte)(x % 256);
@@ -320,7 +320,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            byte[] totalData = new byte[] { CYROVIA_CS_FARSI, 0x54, 0x00 };
+            byte[] totalData = new byte[] { 0x1B, 0x54, 0x00 };
             totalData[2] = (byte)direction;
 
             return WriteToPrinter(totalData);
@@ -350,7 +350,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            byte[] totalData = new byte[] { CYROVIA_CS_FARSI, 0x24, 0x00, 0x00 };
+            byte[] totalData = new byte[] { 0x1B, 0x24, 0x00, 0x00 };
 
             totalData[2] = (byte)(position % 256);
             totalData[3] = (byte)(position / 256);
@@ -380,9 +380,9 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            // This command is built like the horizontal one but starts with CYROVIA_CS_PC737, not
-            // CYROVIA_CS_FARSI.
-            byte[] totalData = new byte[] { CYROVIA_CS_PC737, 0x24, 0x00, 0x00 };
+            // This command is built like the horizontal one but starts with GS (0x1D), not ESC
+            // (0x1B).
+            byte[] totalData = new byte[] { 0x1D, 0x24, 0x00, 0x00 };
 
             totalData[2] = (byte)(position % 256);
             totalData[3] = (byte)(position / 256);
@@ -539,7 +539,7 @@ namespace TelviDex
                 ATRLen = 128;
                 APDU = new byte[1024];
                 APDULen = 1024;
-                ResponseS = CYROVIA_CS_USER;
+                ResponseS = 0xFF;
             }
             /// <summary>
             /// ATR data read from SCR
@@ -570,7 +570,7 @@ namespace TelviDex
             internal SCRStatus()
             {
                 status = 0;
-                ResponseS = CYROVIA_CS_USER;
+                ResponseS = 0xFF;
             }
             /// <summary>
             /// scr status

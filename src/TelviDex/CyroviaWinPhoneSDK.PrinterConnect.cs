@@ -137,9 +137,9 @@ namespace TelviDex {
             int nResult = 0;
 
             byte[] command = new byte[3];
-            command[0] = CYROVIA_CS_PC737;
+            command[0] = 29;
             command[1] = 73;
-            command[2] = MSR_READMODE_12;
+            command[2] = 67;
 
             nResult = this.WriteToPrinter(command);
             if (nResult != 0) {
@@ -331,13 +331,13 @@ namespace TelviDex {
 
             // These reader modes are not supported for reading and return before any command is
             // sent.
-            if (56 == this._MsrMode || 72 == this._MsrMode || CYROVIA_TS_6WIDTH == this._MsrMode) {
+            if (56 == this._MsrMode || 72 == this._MsrMode || 96 == this._MsrMode) {
                 return CYROVIA_NOT_SUPPORT;
             }
 
             if (MSR_READMODE_1 == this._MsrMode) {
                 byte[] command = new byte[3];
-                command[0] = CYROVIA_CS_FARSI;
+                command[0] = 27;
                 command[1] = 77;
                 command[2] = MSR_READMODE_2;
 

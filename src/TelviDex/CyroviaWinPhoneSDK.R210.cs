@@ -19,13 +19,12 @@ namespace TelviDex
         #region public function
 
         /// <summary>
-        /// Returns CYROVIA_CS_USER for any failure (other model, write error, short or malformed
-        /// reply), so callers cannot tell a failure apart from a device status byte equal to that
-        /// value.
+        /// Returns 255 for any failure (other model, write error, short or malformed reply), so
+        /// callers cannot tell a failure apart from a device status byte equal to that value.
         /// </summary>
         public async Task<byte> GetPowerStatusAsync()
         {
-            byte powerStatus = CYROVIA_CS_USER;
+            byte powerStatus = 255;
             byte[] sendData;
             byte[] response;
             int readLength;
@@ -35,7 +34,7 @@ namespace TelviDex
                 return powerStatus;
             }
 
-            sendData = new byte[] { CYROVIA_CS_THAI14, 83, CYROVIA_CS_PC866 };
+            sendData = new byte[] { 31, 83, 17 };
 
             response = new byte[5];
             int serialError = WriteToPrinter(sendData);
@@ -43,9 +42,8 @@ namespace TelviDex
             {
                 return powerStatus;
             }
-            // Wait before reading so the printer has time to reply; the delay is CYROVIA_CS_PC775
-            // milliseconds.
-            await Task.Delay(CYROVIA_CS_PC775);
+            // Wait before reading so the printer has time to reply; the delay is 30 milliseconds.
+            await Task.Delay(30);
             readLength = await ReadFromPrinterAsync(
                 (readData) =>
                 {
@@ -59,11 +57,11 @@ namespace TelviDex
                 return powerStatus;
             }
 
-            // A valid reply starts with 2, 128 and ends with CYROVIA_CS_USER; the status is the
-            // byte at index 3.
+            // A valid reply starts with 2, 128 and ends with 255; the status is the byte at index
+            // 3.
             if (2 != response[0] ||
                 128 != response[1] ||
-                CYROVIA_CS_USER != response[4])
+                255 != response[4])
             {
                 return powerStatus;
             }
@@ -106,7 +104,7 @@ namespace TelviDex
                 return CYROVIA_NOT_SUPPORT;
             }
 
-            send = new byte[] { CYROVIA_CS_THAI14, 83, CYROVIA_CS_PC852 };
+            send = new byte[] { 31, 83, 18 };
             response = new byte[nResponseLength];
 
             int serialError = WriteToPrinter(send);
@@ -115,7 +113,7 @@ namespace TelviDex
                 return CYROVIA_WRITE_ERROR;
             }
 
-            await Task.Delay(CYROVIA_CS_PC775);
+            await Task.Delay(30);
 
             readLength = await ReadFromPrinterAsync(
                 (readData) =>
@@ -123,11 +121,11 @@ namespace TelviDex
                     response = readData;
                 }, nResponseLength);
 
-            // The trailing byte must be CYROVIA_CS_USER for the payload to be accepted; an empty
-            // read counts as bad.
+            // The trailing byte must be 255 for the payload to be accepted; an empty read counts as
+            // bad.
             index = readLength;
 
-            if (index != 0 && CYROVIA_CS_USER == response[index - 1])
+            if (index != 0 && 255 == response[index - 1])
             {
                 b = true;
             }
@@ -183,7 +181,7 @@ namespace TelviDex
             // over 255 bytes get a wrapped length.
             send = new byte[cmdAPDULen + 4];
 
-            send[0] = CYROVIA_CS_THAI14;
+            send[0] = 31;
             send[1] = 83;
             send[2] = 21;
             send[3] = (byte)cmdAPDULen;
@@ -196,8 +194,7 @@ namespace TelviDex
             }
             else
             {
-                // Uses a fixed 100 ms wait instead of CYROVIA_CS_PC775, and allows up to 1024
-                // reply bytes.
+                // Uses a fixed 100 ms wait instead of 30 ms, and allows up to 1024 reply bytes.
                 await Task.Delay(100);
                 receive = new byte[1024];
                 readLength = await ReadFromPrinterAsync(
@@ -208,7 +205,7 @@ namespace TelviDex
 
                 index = readLength;
 
-                if (index != 0 && CYROVIA_CS_USER == receive[index - 1])
+                if (index != 0 && 255 == receive[index - 1])
                 {
                     b = true;
                 }
@@ -247,13 +244,13 @@ namespace TelviDex
             byte[] response;
             int readLength;
 
-            byte ret = CYROVIA_CS_USER;
+            byte ret = 255;
             if (SPP_R210 != _ModelNumber)
             {
                 return ret;
             }
 
-            sendData = new byte[] { CYROVIA_CS_THAI14, 83, CYROVIA_CS_PC864, 0 };
+            sendData = new byte[] { 31, 83, 22, 0 };
 
             response = new byte[5];
             if (1 == mode)
@@ -269,7 +266,7 @@ namespace TelviDex
             {
                 return ret;
             }
-            await Task.Delay(CYROVIA_CS_PC775);
+            await Task.Delay(30);
             readLength = await ReadFromPrinterAsync(
                 (readData) =>
                 {
@@ -283,7 +280,7 @@ namespace TelviDex
 
             if (2 != response[0] ||
                 128 != response[1] ||
-                CYROVIA_CS_USER != response[4])
+                255 != response[4])
             {
                 return ret;
             }
@@ -309,7 +306,7 @@ namespace TelviDex
                 return scrGetStatus;
             }
 
-            send = new byte[] { CYROVIA_CS_THAI14, 83, CYROVIA_CS_PC874 };
+            send = new byte[] { 31, 83, 23 };
             response = new byte[6];
 
             int serialError = WriteToPrinter(send);
@@ -317,7 +314,7 @@ namespace TelviDex
             {
                 return scrGetStatus;
             }
-            await Task.Delay(CYROVIA_CS_PC775);
+            await Task.Delay(30);
             readLength = await ReadFromPrinterAsync(
                 (readData) =>
                 {
@@ -331,7 +328,7 @@ namespace TelviDex
 
             if (2 != response[0] ||
                 128 != response[1] ||
-                CYROVIA_CS_USER != response[5])
+                255 != response[5])
             {
                 return scrGetStatus;
             }
@@ -372,13 +369,13 @@ namespace TelviDex
             byte[] response;
             int readLength;
 
-            byte ret = CYROVIA_CS_USER;
+            byte ret = 255;
             if (SPP_R210 != _ModelNumber)
             {
                 return ret;
             }
 
-            sendData = new byte[] { CYROVIA_CS_THAI14, 83, 32, 0 };
+            sendData = new byte[] { 31, 83, 32, 0 };
 
             response = new byte[5];
             sendData[3] = (byte)card;
@@ -387,7 +384,7 @@ namespace TelviDex
             {
                 return ret;
             }
-            await Task.Delay(CYROVIA_CS_PC775);
+            await Task.Delay(30);
             readLength = await ReadFromPrinterAsync(
                 (readData) =>
                 {
@@ -401,7 +398,7 @@ namespace TelviDex
 
             if (2 != response[0] ||
                 128 != response[1] ||
-                CYROVIA_CS_USER != response[4])
+                255 != response[4])
             {
                 return ret;
             }
