@@ -34,7 +34,7 @@ namespace TelviDex
             byte[] cmd = { 0x1B, 0x40 };
 
             //MSR mode
-            if (8 == _PrinterStatus)
+            if (CYROVIA_STS_MSR_READY == _PrinterStatus)
             {
                 return CYROVIA_STATUS_ERROR;
             }
@@ -231,7 +231,7 @@ namespace TelviDex
             int writeRet;
 
             // Only bit 2 of mode is read: any mode with that bit set turns emphasis on.
-            if (2 == (mode & 2))
+            if (CYROVIA_FT_BOLD == (mode & CYROVIA_FT_BOLD))
             {
                 cmd[2] = 1;
             }
@@ -269,19 +269,19 @@ namespace TelviDex
 
             // Bit 1 takes priority over bit 16. With neither bit set, cmd[2] stays 0 and the
             // cached value becomes 0.
-            if (1 == (type & 1))
+            if (CYROVIA_FT_FONTB == (type & CYROVIA_FT_FONTB))
             {
                 cmd[2] = 1;
-                setVal = 1;
+                setVal = CYROVIA_FT_FONTB;
             }
-            else if (16 == (type & 16))
+            else if (CYROVIA_FT_FONTC == (type & CYROVIA_FT_FONTC))
             {
                 cmd[2] = 2;
-                setVal = 16;
+                setVal = CYROVIA_FT_FONTC;
             }
             else
             {
-                setVal = 0;
+                setVal = CYROVIA_FT_DEFAULT;
             }
 
             // The cache holds the caller's flag value (0, 1 or 16), not the byte sent.
@@ -335,7 +335,7 @@ namespace TelviDex
             int writeRet;
 
             // Only bit 8 is read. Without it, cmd[2] stays 0, which turns reverse off.
-            if (8 == (mode & 8))
+            if (CYROVIA_FT_REVERSE == (mode & CYROVIA_FT_REVERSE))
             {
                 cmd[2] = 1;
             }
@@ -368,9 +368,9 @@ namespace TelviDex
             int writeRet;
 
             // Bit 4 alone selects 1. Bits 4 and 2 together select 2. Without bit 4 the value is 0.
-            if (4 == (attr & 4))
+            if (CYROVIA_FT_UNDERLINE == (attr & CYROVIA_FT_UNDERLINE))
             {
-                if ((attr & 6) == 6)
+                if ((attr & CYROVIA_FT_UNDERTHICK) == CYROVIA_FT_UNDERTHICK)
                 {
                     cmd[2] = 2;
                 }
@@ -406,7 +406,7 @@ namespace TelviDex
             byte[] cmd = { 0x1B, 0x7B, 0x00 };
 
             // Only the exact value 10 turns this on. Every other value sends 0.
-            if (attr == 10)
+            if (attr == CYROVIA_FT_UPSIDEDOWN)
             {
                 cmd[2] = 1;
             }
@@ -676,7 +676,7 @@ namespace TelviDex
             byte[] buffer = new byte[readLen];
 
             // Only lengths from 1 to 120 are accepted. Anything else returns before any read.
-            if ((readLen < 1) || (readLen>120))
+            if ((readLen < 1) || (readLen>MSR_TRACK_LEN))
             {
                 return CYROVIA_BAD_ARGUMENT;
             }
@@ -1275,7 +1275,7 @@ namespace TelviDex
 
         public async Task<int> MSRReadCancel()
         {
-            if (8 == _PrinterStatus)
+            if (CYROVIA_STS_MSR_READY == _PrinterStatus)
             {
                 await CancelMsrRead();
             }
@@ -1289,7 +1289,7 @@ namespace TelviDex
                 await MSRSettingCheckAsync();
             }
 
-            if (_PrinterStatus == 8)
+            if (_PrinterStatus == CYROVIA_STS_MSR_READY)
             {
                 SelleNex.saveLogMsg("Read Wait~~~~~~~~~~~~~~~~~~\n");
                 // The loop ends when _IsCheckMSRSetting becomes false or a cancel sets

@@ -34,7 +34,7 @@ namespace TelviDex
         {
             // A cancel is accepted only while the state is 8, which stands for a pending card
             // read; in any other state it returns the not-ready code and sends nothing.
-            if (8 != _PrinterStatus)
+            if (CYROVIA_STS_MSR_READY != _PrinterStatus)
                 return CYROVIA_MSR_NOTREADY;
 
             // The state is reset and the cancel flag and token are set before the cancel command
@@ -209,7 +209,7 @@ namespace TelviDex
             Array.Clear(_Track1Data, 0, MSR_TRACK_LEN);
             Array.Clear(_Track2Data, 0, MSR_TRACK_LEN);
             Array.Clear(_Track3Data, 0, MSR_TRACK_LEN);
-            Array.Clear(_TrackFullData, 0, 360);
+            Array.Clear(_TrackFullData, 0, MSR_TRACK_LEN * 3);
 
 
             sentinel = Encoding.UTF8.GetString(getdata, 0, getdata.Length);
@@ -318,7 +318,7 @@ namespace TelviDex
 
             // Model 200 uses a different two-byte command prefix; the rest of the mode query is
             // the same for all models.
-            if (200 == _ModelNumber)
+            if (SPP_R200 == _ModelNumber)
             {
                 pCommand[0] = 8;
                 pCommand[1] = 94;

@@ -24,10 +24,10 @@ namespace TelviDex
         private byte[] _MsrSentinelEnd2 = new byte[30];
         private byte[] _MsrSentinelStart3 = new byte[30];
         private byte[] _MsrSentinelEnd3 = new byte[30];
-        private byte[] _Track1Data = new byte[120];
-        private byte[] _Track2Data = new byte[120];
-        private byte[] _Track3Data = new byte[120];
-        private byte[] _TrackFullData = new byte[360];
+        private byte[] _Track1Data = new byte[MSR_TRACK_LEN];
+        private byte[] _Track2Data = new byte[MSR_TRACK_LEN];
+        private byte[] _Track3Data = new byte[MSR_TRACK_LEN];
+        private byte[] _TrackFullData = new byte[MSR_TRACK_LEN * 3];
 
         private Collection<Task<int>> taskCollection = new Collection<Task<int>>();
 
@@ -313,9 +313,9 @@ namespace TelviDex
                 return CYROVIA_NOT_SUPPORT;
             }
 
-            // Allowed directions run from 48 up to CYROVIA_PD_TOP_TO_BOTTOM, and the value is sent
-            // as one byte.
-            if (48 > direction || CYROVIA_PD_TOP_TO_BOTTOM < direction)
+            // Allowed directions run from CYROVIA_PD_LEFT_TO_RIGHT up to CYROVIA_PD_TOP_TO_BOTTOM,
+            // and the value is sent as one byte.
+            if (CYROVIA_PD_LEFT_TO_RIGHT > direction || CYROVIA_PD_TOP_TO_BOTTOM < direction)
             {
                 return CYROVIA_BAD_ARGUMENT;
             }

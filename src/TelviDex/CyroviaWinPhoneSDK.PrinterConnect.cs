@@ -258,24 +258,24 @@ namespace TelviDex {
                 try {
                     BitmapDecoder bitmapDecoder = await BitmapDecoder.CreateAsync(BitmapDecoderGuid, iRandomStream);
 
-                    uint printerWidth = 384;    // Default 3inch printable width
+                    uint printerWidth = R200_DOT_LEN;    // Default 3inch printable width
                     uint bmpMakeWidth = 0;
                     uint bmpMakeHeight = 0;
                     // Model numbers are ordered so one range picks the width: below SPP_R300 gives
                     // 384 dots, SPP_R400 and above gives 832, between gives 576.
                     if (SPP_R300 > _ModelNumber) {
-                        printerWidth = 384;     // 3inch printable width
+                        printerWidth = R200_DOT_LEN;     // 3inch printable width
                     } else if (SPP_R400 <= _ModelNumber) {
-                        printerWidth = 832;     // 6inch printable width
+                        printerWidth = R400_DOT_LEN;     // 6inch printable width
                     } else {
-                        printerWidth = 576;     // 4inch printable width
+                        printerWidth = R300_DOT_LEN;     // 4inch printable width
                     }
 
                     // width 1 means paper width and 2 means the image's own width; any other value
                     // is used as given, capped at the paper width.
-                    if (width > printerWidth || 1 == width) {
+                    if (width > printerWidth || CYROVIA_WIDTH_FULL == width) {
                         bmpMakeWidth = printerWidth;
-                    } else if (2 == width) {
+                    } else if (CYROVIA_WIDTH_NONE == width) {
                         bmpMakeWidth = bitmapDecoder.PixelWidth;
                     } else {
                         bmpMakeWidth = (uint)width;
@@ -349,7 +349,7 @@ namespace TelviDex {
 
             // Status 8 marks a card read in progress; while it is nonzero, printBmpAsPageAsync
             // refuses with CYROVIA_STATUS_ERROR.
-            this._PrinterStatus = 8;
+            this._PrinterStatus = CYROVIA_STS_MSR_READY;
             this._MsrTrack1 = false;
             this._MsrTrack2 = false;
             this._MsrTrack3 = false;

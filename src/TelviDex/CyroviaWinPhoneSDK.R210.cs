@@ -340,21 +340,21 @@ namespace TelviDex
             }
             else if (1 == (response[4] & 3))
             {
-                scrGetStatus.status |= 1;
+                scrGetStatus.status |= CYROVIA_SCR_STS_5V;
             }
             else
             {
-                scrGetStatus.status |= 2;
+                scrGetStatus.status |= CYROVIA_SCR_STS_3V;
             }
 
             if (4 == (response[4] & 4))
             {
-                scrGetStatus.status |= 4;
+                scrGetStatus.status |= CYROVIA_SCR_STS_POWERED;
             }
 
             if (8 == (response[4] & 8))
             {
-                scrGetStatus.status |= 8;
+                scrGetStatus.status |= CYROVIA_SCR_STS_INSERTED;
             }
 
             return scrGetStatus;

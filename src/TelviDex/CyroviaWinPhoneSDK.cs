@@ -914,7 +914,7 @@ namespace TelviDex
 
             // Values outside 0..2 still send left alignment (0), but the invalid value is cached,
             // so a later call with that same value sends nothing.
-            if (alignment >= 0 && alignment <= 2)
+            if (alignment >= CYROVIA_ALIGNMENT_LEFT && alignment <= CYROVIA_ALIGNMENT_RIGHT)
                 setAlignment[2] = (byte)alignment;
 
             ret = WriteToPrinter(setAlignment);
