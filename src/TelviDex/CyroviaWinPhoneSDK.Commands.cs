@@ -1154,7 +1154,7 @@ namespace TelviDex
             hLines = (width / 8) + ((width % 8 == 0) ? 0u : 1u);
             bufferSize = 11 + hLines * height;
             byte[] sendData = new byte[bufferSize];
-            byte bValiable = 0;
+            byte dot = 0;
             byte bitMask = 0;
 
             // The first 8 bytes hold the header, which is filled in after the pixels.
@@ -1167,18 +1167,18 @@ namespace TelviDex
                     iterator = (uint)(0x04 * (x + (width * (y))));
                     if ((pixelImg[iterator] > level) && (pixelImg[iterator + 1] > level) && (pixelImg[iterator + 2] > level))
                     {
-                        bValiable = 0x00;
+                        dot = 0x00;
                     }
                     else
                     {
-                        bValiable = 0x01;
+                        dot = 0x01;
                     }
 
                     // Pixel x goes to bit 7 - (x % 8), so x = 0 sets 0x80 and x = 7 sets 0x01.
                     bitMask = (byte)((0x07 - (x % 8)));
                     // Adding works here because the buffer starts at zero and each bit is added at
                     // most once.
-                    sendData[targetIterator] += (byte)((bValiable << bitMask));
+                    sendData[targetIterator] += (byte)((dot << bitMask));
 
                     if (x_8 == 7)
                     {

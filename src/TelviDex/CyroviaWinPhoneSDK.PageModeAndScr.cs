@@ -412,7 +412,7 @@ namespace TelviDex
                 return CYROVIA_BAD_ARGUMENT;
             }
 
-            byte[] bufferReadStatus;
+            byte[] setVerticalPosition;
 
             //step 1: set reaction command
             int result;
@@ -454,12 +454,12 @@ namespace TelviDex
             }
 
             //step 3: set vertical position
-            bufferReadStatus = new byte[] { 0x1D, 0x5C, 0x00, 0x00 };
+            setVerticalPosition = new byte[] { 0x1D, 0x5C, 0x00, 0x00 };
             // Positions go out little-endian, low byte first; for example 544 becomes 0x20, 0x02.
-            bufferReadStatus[2] = (byte)(position % 256);
-            bufferReadStatus[3] = (byte)(position / 256);
+            setVerticalPosition[2] = (byte)(position % 256);
+            setVerticalPosition[3] = (byte)(position / 256);
             // In page mode the command is held in the page, so no reply can be read here.
-            result = WriteToPrinter(bufferReadStatus);
+            result = WriteToPrinter(setVerticalPosition);
             return result;
         }
 
@@ -694,14 +694,14 @@ namespace TelviDex
         /// <returns></returns>
         public async Task<byte> ScrOperationMode(uint mode)
         {
-            byte[] setPor = new byte[] { 0x10, 0x69, 0x00 };
-            byte[] getPower = new byte[4];
-            setPor[2] = (byte)mode;
-            if (CyroviaCommonImplenment.CYROVIA_SUCCESS != WriteToPrinter(setPor))
+            byte[] setMode = new byte[] { 0x10, 0x69, 0x00 };
+            byte[] getMode = new byte[4];
+            setMode[2] = (byte)mode;
+            if (CyroviaCommonImplenment.CYROVIA_SUCCESS != WriteToPrinter(setMode))
             {
                 return CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
             }
-            var readResult = await Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { getPower = readAct; }, 4)));
+            var readResult = await Task.Factory.StartNew(() => (ReadFromPrinterAsync((readAct) => { getMode = readAct; }, 4)));
             // Success here means exactly four bytes were read, unlike the other reads, which
             // compare against CYROVIA_SUCCESS.
             if (4 != await readResult)
@@ -710,7 +710,7 @@ namespace TelviDex
             }
             // The mode is sent back as an ASCII digit in byte 2, so subtracting 0x30 turns '0' to
             // '9' into 0 to 9.
-            int resultData = (getPower[2] - 0x30);
+            int resultData = (getMode[2] - 0x30);
             return (byte)resultData;
         }
         /// <summary>
@@ -719,8 +719,8 @@ namespace TelviDex
         /// <returns></returns>
         public async Task<SCRStatus> ScrCheckStatus()
         {
-            byte[] setPowerUp = new byte[] { 0x10, 0x04, 0x02 };
-            byte[] setPowerDown = new byte[] { 0x10, 0x04, 0x04 };
+            byte[] getCardStatus = new byte[] { 0x10, 0x04, 0x02 };
+            byte[] getPowerStatus = new byte[] { 0x10, 0x04, 0x04 };
             byte[] getStatus = new byte[2];
             SCRStatus sCRstatus = new SCRStatus();
             //step 1: Get Power State
@@ -732,7 +732,7 @@ namespace TelviDex
             getStatus[0] = 0;
             _PrinterStatus = 0;
             //step 2: set data flag
-            var writeResult = WriteToPrinter(setPowerUp);
+            var writeResult = WriteToPrinter(getCardStatus);
             if (CyroviaCommonImplenment.CYROVIA_SUCCESS != writeResult)
             {
                 sCRstatus.ResponseS = CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
@@ -754,7 +754,7 @@ namespace TelviDex
                 _PrinterStatus |= CyroviaCommonImplenment.CYROVIA_NOTREADY;
             }
             //step 3: set data flag
-            writeResult = WriteToPrinter(setPowerDown);
+            writeResult = WriteToPrinter(getPowerStatus);
             if (CyroviaCommonImplenment.CYROVIA_SUCCESS != writeResult)
             {
                 sCRstatus.ResponseS = CyroviaCommonImplenment.CYROVIA_ERR_FAIL;

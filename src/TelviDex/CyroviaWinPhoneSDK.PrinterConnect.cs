@@ -218,7 +218,7 @@ namespace TelviDex {
         public async Task<int> printBmpAsPageAsync(string fileName, int width, int alignment, int level) {
             int nResult = 0;
             byte ditherMode = 0;
-            string lowerFileName;
+            string upperFileName;
             Guid BitmapDecoderGuid;
             BitmapTransform transformer;
             StorageFile file;
@@ -243,10 +243,10 @@ namespace TelviDex {
             try {
                 // The extension check matches anywhere in the upper-cased name, and anything not
                 // JPEG or GIF is decoded as BMP.
-                lowerFileName = fileName.ToUpper();
-                if (lowerFileName.Contains(".JPG") || lowerFileName.Contains(".JPEG")) {
+                upperFileName = fileName.ToUpper();
+                if (upperFileName.Contains(".JPG") || upperFileName.Contains(".JPEG")) {
                     BitmapDecoderGuid = BitmapDecoder.JpegDecoderId;
-                } else if (lowerFileName.Contains(".GIF")) {
+                } else if (upperFileName.Contains(".GIF")) {
                     BitmapDecoderGuid = BitmapDecoder.GifDecoderId;
                 } else {
                     BitmapDecoderGuid = BitmapDecoder.BmpDecoderId;

@@ -97,7 +97,7 @@ namespace TelviDex
             const int nResponseLength = 128;
             int readLength;
             int index = 0;
-            bool b = true;
+            bool trailerOk = true;
 
             if (SPP_R210 != _ModelNumber)
             {
@@ -127,11 +127,11 @@ namespace TelviDex
 
             if (index != 0 && 255 == response[index - 1])
             {
-                b = true;
+                trailerOk = true;
             }
             else
             {
-                b = false;
+                trailerOk = false;
             }
 
             // Header bytes are checked even when readLength is 0, so this reads whatever the
@@ -144,7 +144,7 @@ namespace TelviDex
             // ResponseS is stored before the trailer check, so it is set even when
             // CYROVIA_READ_ERROR is returned.
             scrData.ResponseS = response[3];
-            if (b)
+            if (trailerOk)
             {
                 // Copy length is the smaller of the reported length and the preset ATRLen, e.g.
                 // reported 20 with ATRLen 32 copies 20 bytes.
@@ -170,7 +170,7 @@ namespace TelviDex
             SCRData SCRRcvData = new SCRData();
             int index = 0;
             int readLength;
-            bool b = true;
+            bool trailerOk = true;
 
             if (SPP_R210 != _ModelNumber)
             {
@@ -207,11 +207,11 @@ namespace TelviDex
 
                 if (index != 0 && 255 == receive[index - 1])
                 {
-                    b = true;
+                    trailerOk = true;
                 }
                 else
                 {
-                    b = false;
+                    trailerOk = false;
                 }
 
                 if (2 != receive[0] || 128 != receive[1])
@@ -220,7 +220,7 @@ namespace TelviDex
                 }
 
                 SCRRcvData.ResponseS = receive[3];
-                if (b)
+                if (trailerOk)
                 {
                     // The copy is capped at the preset APDULen, in the same way as the ATR copy.
                     SCRRcvData.APDULen = receive[2] > SCRRcvData.APDULen ? SCRRcvData.APDULen : receive[2];
