@@ -1047,7 +1047,7 @@ namespace TelviDex
 
                 sendData[targetIterator++] = 0x1B;
                 sendData[targetIterator++] = 0x2A;
-                sendData[targetIterator++] = (byte)(0x21);
+                sendData[targetIterator++] = 0x21;
                 // The column count goes low byte first, then high byte. Width 384 is sent as 128,
                 // 1.
                 sendData[targetIterator++] = (byte)(width % 256);
@@ -1065,7 +1065,7 @@ namespace TelviDex
                         {
                             // The pixel buffer uses 4 bytes per pixel in row-major order. Only the
                             // first three bytes of each pixel are tested.
-                            iterator = (uint)(0x04 * (x + (width * (y + vi))));
+                            iterator = 0x04 * (x + (width * (y + vi)));
                             // A pixel stays blank only if all three channels are above the
                             // threshold. Any darker channel prints a dot.
                             if ((pixelImg[iterator] > level) && (pixelImg[iterator + 1] > level) && (pixelImg[iterator + 2] > level))
@@ -1164,7 +1164,7 @@ namespace TelviDex
                 uint x_8 = 0;
                 for (uint x = 0; x < width; x++)
                 {
-                    iterator = (uint)(0x04 * (x + (width * (y))));
+                    iterator = 0x04 * (x + (width * (y)));
                     if ((pixelImg[iterator] > level) && (pixelImg[iterator + 1] > level) && (pixelImg[iterator + 2] > level))
                     {
                         dot = 0x00;
@@ -1493,7 +1493,7 @@ namespace TelviDex
             try
             {
                 DataReader reader = new DataReader(_Socket.InputStream);
-                uint count = await reader.LoadAsync((uint)MSR_TRACK_LEN);
+                uint count = await reader.LoadAsync(MSR_TRACK_LEN);
                 if (0 == count)
                 {
                     return CYROVIA_MSR_DATAEMPTY;

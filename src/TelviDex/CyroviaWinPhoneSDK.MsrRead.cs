@@ -106,13 +106,13 @@ namespace TelviDex
                 }
                 else
                     iRetryCnt--;
-                if (0 < AllData.Length && (int)(AllData[AllData.Length - 1]) == 10)
+                if (0 < AllData.Length && AllData[AllData.Length - 1] == 10)
                     break;
             }
 
             // Zero total bytes, or data not ending in a line feed, counts as a failed read rather
             // than a partial card.
-            if (0 >= timeoutCount || (int)(AllData[AllData.Length - 1]) != 10)
+            if (0 >= timeoutCount || AllData[AllData.Length - 1] != 10)
                 return CYROVIA_MSRCHECK_ERROR;
 
             // The first byte selects the reply format: 0x02 means track data that NormalTrackRead
@@ -197,11 +197,11 @@ namespace TelviDex
                 }
                 else
                     iRetryCnt--;
-                if (0 < getdata.Length && (int)(getdata[getdata.Length - 1]) == 10)
+                if (0 < getdata.Length && getdata[getdata.Length - 1] == 10)
                     break;
             }
 
-            if (0 >= timeoutCount || (int)(getdata[getdata.Length - 1]) != 10)
+            if (0 >= timeoutCount || getdata[getdata.Length - 1] != 10)
                 return false;
 
             // The track buffers are cleared first so no bytes from an earlier card remain after

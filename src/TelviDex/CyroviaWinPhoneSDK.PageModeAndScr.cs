@@ -428,7 +428,7 @@ namespace TelviDex
 
             //step 2: read vertical position
             byte[] bufferReadPos = new byte[4];
-            result = await ReadFromPrinterAsync((readData) => { bufferReadPos = readData; }, Convert.ToUInt32((4 * sizeof(byte))));
+            result = await ReadFromPrinterAsync((readData) => { bufferReadPos = readData; }, 4);
             if (0 > result)
             {
                 return result;

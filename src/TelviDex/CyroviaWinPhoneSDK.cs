@@ -950,15 +950,15 @@ namespace TelviDex
                 // get 576, and 400 and above get 832.
                 if (_ModelNumber < SPP_R300)
                 {
-                    width = (int)R200_DOT_LEN;
+                    width = R200_DOT_LEN;
                 }
                 else if (_ModelNumber < SPP_R400)
                 {
-                    width = (int)R300_DOT_LEN;
+                    width = R300_DOT_LEN;
                 }
                 else
                 {
-                    width = (int)R400_DOT_LEN;
+                    width = R400_DOT_LEN;
                 }
             }
 
@@ -999,7 +999,7 @@ namespace TelviDex
 
             // This assumes the reply holds at least one byte; an empty or null reply throws here
             // instead of returning an error code.
-            return (int)writeData[0];
+            return writeData[0];
         }
 
         //-----------------------------------------
@@ -1017,7 +1017,7 @@ namespace TelviDex
 
             writeData = await WriteReadPrinter(writeData, len);
 
-            return (int)writeData[0];
+            return writeData[0];
         }
 
         /// <summary>
