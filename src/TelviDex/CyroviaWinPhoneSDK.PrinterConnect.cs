@@ -67,15 +67,13 @@ namespace TelviDex {
                 _Output = new DataWriter(_Socket.OutputStream);
                 SelleNex = new SelleNexLog();
 
-                Task<int> printerCheckRet = PrinterCheckAsync();
-                await printerCheckRet;
+                nResult = await PrinterCheckAsync();
                 // On a failed model check the printer is closed and its code returned, so the
                 // printer is neither marked connected nor initialized.
-                if (printerCheckRet.Result != 0) {
+                if (nResult != 0) {
                     this.ClosePrinter();
-                    return printerCheckRet.Result;
+                    return nResult;
                 }
-                nResult = printerCheckRet.Result;
 
                 SelleNex.saveLogMsg("Open port.\n");
 
@@ -121,16 +119,11 @@ namespace TelviDex {
          *
          ******************************************************************/
         private async Task<int> PrinterCheckAsync() {
-            int nResult;
-
-            Task<int> modelCheckRet = ModelCheckAsync();
-            await modelCheckRet;
-            if (modelCheckRet.Result != 0) {
+            if (await ModelCheckAsync() != 0) {
                 return CYROVIA_CONNECT_ERROR;
             }
-            nResult = 0;
 
-            return nResult;
+            return 0;
         }
 
         private async Task<int> ModelCheckAsync() {
@@ -156,14 +149,13 @@ namespace TelviDex {
             do {
                 // The callback replaces tmpData with the buffer handed back by the read, so the
                 // array appended below is the one from this pass.
-                Task<int> readPrinterRet = this.ReadFromPrinterAsync(readData => { tmpData = readData; }, 20);
-                await readPrinterRet;
-                if (readPrinterRet.Result > 0) {
+                int readLength = await this.ReadFromPrinterAsync(readData => { tmpData = readData; }, 20);
+                if (readLength > 0) {
                     // Each chunk is appended whole (20 bytes), not just the count reported, so
                     // sumReadData can be longer than retLength and the check on retLength - 1
                     // looks at a byte inside it.
                     sumReadData = this.Combine(sumReadData, tmpData);
-                    retLength += readPrinterRet.Result;
+                    retLength += readLength;
                 }
             } while ((retLength == 0 || 0x00 != sumReadData[retLength - 1]) && 5000 >= SW.ElapsedMilliseconds);
             SW.Stop();
@@ -321,9 +313,7 @@ namespace TelviDex {
 
             // The MSR setting is queried once per connection; the flag is cleared on connect.
             if (!this._IsCheckMSRSetting) {
-                Task<int> MSRSettingRet = MSRSettingCheckAsync();
-                await MSRSettingRet;
-                if (MSRSettingRet.Result != 0) {
+                if (await MSRSettingCheckAsync() != 0) {
                     return CYROVIA_MSRCHECK_ERROR;
                 }
                 this._IsCheckMSRSetting = true;
@@ -360,11 +350,7 @@ namespace TelviDex {
             this._TokenSource = new CancellationTokenSource();
             this._CancelToken = _TokenSource.Token;
 
-            Task<int> MSRReadMainRet = MSRReadMain();
-
-            await MSRReadMainRet.ConfigureAwait(false);
-
-            return MSRReadMainRet.Result;
+            return await MSRReadMain().ConfigureAwait(false);
         }
 
     }

@@ -56,8 +56,7 @@ namespace TelviDex
             try
             {
                 // Try to connect to the target
-                var task = _Socket.ConnectAsync(hostName, port.ToString()).AsTask();
-                await task;
+                await _Socket.ConnectAsync(hostName, port.ToString());
                 _Output = new DataWriter(_Socket.OutputStream);
                 // Only a completed connect sets the status to online. WriteReadPrinter checks this
                 // status before it writes anything.

@@ -1026,11 +1026,7 @@ namespace TelviDex
         /// </summary>
         public async Task<byte[]> DirectIOAsync(byte[] writeData, uint readLen)
         {
-            byte[] readData;
-
-            readData = await WriteReadPrinter(writeData, readLen);
-
-            return readData;
+            return await WriteReadPrinter(writeData, readLen);
         }
 
         #endregion
