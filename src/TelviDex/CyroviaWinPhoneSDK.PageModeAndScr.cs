@@ -592,7 +592,7 @@ namespace TelviDex
             {
                 return CyroviaCommonImplenment.CYROVIA_ERR_FAIL;
             }
-            byte response = new byte();
+            byte response = 0;
             // The byte read back is the reply returned; a failed read is a read error.
             var readResult = await ReadFromPrinterAsync((readAct) => { response = readAct[0]; }, sizeof(byte));
             if (0 > readResult)
